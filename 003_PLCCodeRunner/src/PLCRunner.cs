@@ -1,6 +1,5 @@
 using System.IO;
 using PLCBase;
-using BasicInterface;
 
 namespace PLCCodeRunner
 {
