@@ -79,4 +79,19 @@ public class RunnerTests
         AssertRunsLogic(new PLCNetDllLoader.PLCNetLoader("net", 1), assembly);
         Assert.False(new PLCNetDllLoader.PLCNetLoader("missing", 2).initialize(OutputFile("missing.dll")));
     }
+
+    [Fact]
+    public void PLCNativeLoaderRunsNativeLogicThroughTheHelperLibrary()
+    {
+        PLCNativeLibLoader.PLCNativeLoader plc = new PLCNativeLibLoader.PLCNativeLoader("native", 1);
+        AssertRunsLogic(plc, OutputFile("libcontrol.so"));
+
+        byte[] di = new byte[2], coil = new byte[2], ir = new byte[2], hr = new byte[2], genr = new byte[2];
+        plc.getRequiredReadRegisters(di, coil, ir, hr, genr);
+        Assert.Equal(new byte[] { 1, 0 }, hr);
+        Assert.Equal(new byte[] { 0, 0 }, ir);
+        plc.destroy();
+
+        Assert.False(new PLCNativeLibLoader.PLCNativeLoader("missing", 2).initialize(OutputFile("missing.so")));
+    }
 }
