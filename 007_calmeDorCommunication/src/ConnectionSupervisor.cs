@@ -1,4 +1,3 @@
-using BasicInterface;
 using calmeDor.Communication.Messages;
 using System.Net;
 using System.Net.Sockets;

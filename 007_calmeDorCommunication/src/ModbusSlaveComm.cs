@@ -13,6 +13,7 @@ using System.IO;
 
 using calmeDor.Communication.Messages;
 using calmeDor.Communication;
+using PLCBase;
 
 namespace calmeDor.Communication
 {
@@ -102,7 +103,7 @@ namespace calmeDor.Communication
                 return false;
             }
 
-            myPLCRemoting.instance.registerInstance(_plc_code);
+            PLCRemotingSV.instance.registerInstance(_plc_code);
 
             // Start listener
             _tcp_listener = new TcpListener(IPAddress.Any, _local_modbusserver_port);
@@ -183,7 +184,7 @@ namespace calmeDor.Communication
                 {
                     // ConsoleにClientの情報出力
                     MessageLogger.instance.logMessage("Connected to " + ((IPEndPoint)tmp_client.Client.RemoteEndPoint).Address.ToString()
-                        + ":" + ((IPEndPoint)tmp_client.Client.RemoteEndPoint).Port, true, true);
+                        + ":" + ((IPEndPoint)tmp_client.Client.RemoteEndPoint).Port, true);
 
                     // 接続してきたクライアントとデータ交換するためのスレッドを生成
                     Thread t = new Thread(new ParameterizedThreadStart(HandleClientComm));
@@ -192,7 +193,7 @@ namespace calmeDor.Communication
             }
 
             // Listenerスレッド終了
-            MessageLogger.instance.logMessage("Ended listener thread (port " + _local_modbusserver_port + ")", true, true);
+            MessageLogger.instance.logMessage("Ended listener thread (port " + _local_modbusserver_port + ")", true);
         }
 
         private void HandleClientComm(object client)
@@ -265,7 +266,7 @@ namespace calmeDor.Communication
                 }
             }
 
-            MessageLogger.instance.logMessage("The Address[" + address + ":" + port_str + "] is disconnected", true, true);
+            MessageLogger.instance.logMessage("The Address[" + address + ":" + port_str + "] is disconnected", true);
             tcp_client.Close();
         }
 

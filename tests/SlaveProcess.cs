@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+// The program as its Main joins it, started as a process of its own (its Remoting channels
+// register once a process): memory server, Modbus slave and PLC, on free loopback ports.
+public class SlaveProcess : IDisposable
+{
+    public readonly int port = RemotingTests.FreePort();
+    readonly string _work_dir;
+    readonly Process _process;
+
+    public SlaveProcess(string code_type, string code_param)
+    {
+        _work_dir = Path.Combine(Path.GetTempPath(), "slave" + port);
+        Directory.CreateDirectory(_work_dir);
+        _process = Process.Start(new ProcessStartInfo
+        {
+            WorkingDirectory = _work_dir,
+            FileName = "mono",
+            Arguments = "\"" + RunnerTests.OutputFile("calmeDorCommunication.exe") + "\" " + port + " 127.0.0.1 "
+                + RemotingTests.FreePort() + " 1 50 " + code_type + " \"" + code_param + "\"",
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true
+        });
+        _process.OutputDataReceived += (sender, line) => { };
+        _process.BeginOutputReadLine();
+
+        for (int tries = 0; ; tries++)
+        {
+            try
+            {
+                Connect().Close();
+                return;
+            }
+            catch (SocketException)
+            {
+                if (tries > 300 || _process.HasExited)
+                    throw;
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public TcpClient Connect()
+    {
+        TcpClient client = new TcpClient("127.0.0.1", port);
+        client.ReceiveTimeout = 10000;
+        return client;
+    }
+
+    // Sends one frame and reads the reply that its length field frames.
+    public static byte[] Exchange(TcpClient client, byte[] frame)
+    {
+        NetworkStream stream = client.GetStream();
+        stream.Write(frame, 0, frame.Length);
+        byte[] header = ReadBytes(stream, 6);
+        byte[] reply = new byte[6 + BitConverter.ToUInt16(header, 4)];
+        header.CopyTo(reply, 0);
+        ReadBytes(stream, reply.Length - 6).CopyTo(reply, 6);
+        return reply;
+    }
+
+    public static byte[] ReadBytes(NetworkStream stream, int count)
+    {
+        byte[] buffer = new byte[count];
+        for (int read = 0; read < count; )
+        {
+            int n = stream.Read(buffer, read, count - read);
+            if (n == 0)
+                throw new IOException("Connection closed");
+            read += n;
+        }
+        return buffer;
+    }
+
+    public void Dispose()
+    {
+        _process.StandardInput.Close();
+        if (!_process.WaitForExit(10000))
+            _process.Kill();
+        _process.WaitForExit();
+        Directory.Delete(_work_dir, true);
+    }
+}
