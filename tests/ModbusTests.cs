@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 using System.Threading;
 using calmeDor.Communication.Messages;
@@ -42,6 +43,15 @@ public class ModbusTests : IClassFixture<ExampleProgram>
     }
 
     [Fact]
+    public void TheProgramServesNativeLogicThroughTheHelperLibrary()
+    {
+        using (SlaveProcess program = new SlaveProcess("PLCNativeLoader", RunnerTests.OutputFile("libcontrol.so")))
+        {
+            AssertServesLogic(program, 5);
+        }
+    }
+
+    [Fact]
     public void AnUnknownFunctionCodeGetsTheExceptionReply()
     {
         byte[] frame = new MsgRequest().ReadHoldingRegistersRequest_Build(3, 1, 0, 1);
@@ -52,5 +62,135 @@ public class ModbusTests : IClassFixture<ExampleProgram>
             Assert.Equal(99 + 0x80, Modbus.Modbus_GetFunctionCode(reply));
             Assert.Equal((byte)EXCEPTION_CODE.ILLEGAL_FUNCTION, reply[Modbus.MODBUS_LENGTH]);
         }
+    }
+
+    // A frame of the given function code whose data is the given words; MsgRequest builds no
+    // frame for function codes 7 and 8.
+    static byte[] Frame(byte function_code, params ushort[] words)
+    {
+        byte[] frame = new byte[Modbus.MODBUS_LENGTH + 2 * words.Length];
+        Modbus.Modbus_SetModbusValues(ref frame, 4, (ushort)frame.Length, 1, function_code);
+        for (int i = 0; i < words.Length; i++)
+            BitConverter.GetBytes(words[i]).CopyTo(frame, Modbus.MODBUS_LENGTH + 2 * i);
+        return frame;
+    }
+
+    static ushort Word(byte[] reply, int index)
+    {
+        return BitConverter.ToUInt16(reply, Modbus.MODBUS_LENGTH + 2 * index);
+    }
+
+    static byte[] WithFunctionCode(byte[] frame, byte function_code)
+    {
+        Modbus.Modbus_SetFunctionCode(ref frame, function_code);
+        return frame;
+    }
+
+    static ushort[] ReadRegisters(TcpClient client, byte function_code, ushort address, ushort quantity)
+    {
+        MsgResponse response = new MsgResponse();
+        response.ReadHoldingRegistersResponse_Set(SlaveProcess.Exchange(client,
+            WithFunctionCode(new MsgRequest().ReadHoldingRegistersRequest_Build(5, 1, address, quantity), function_code)));
+        return response.ReadHoldingRegistersResponse_GetValues(quantity);
+    }
+
+    static byte[] ReadCoils(TcpClient client, ushort address, ushort quantity)
+    {
+        MsgResponse response = new MsgResponse();
+        response.ReadCoilsResponse_Set(SlaveProcess.Exchange(client, new MsgRequest().ReadCoilsRequest_Build(6, 1, address, quantity)));
+        return response.ReadCoilsResponse_GetValues(quantity);
+    }
+
+    [Fact]
+    public void ReadsAnswerFromThePLCMemory()
+    {
+        using (TcpClient client = _program.Connect())
+        {
+            // Coils and discrete inputs start at 1; the example logic sets hr[10] to 7 and copies
+            // hr[0] to ir[0].
+            Assert.Equal(new byte[] { 1, 1, 1 }, ReadCoils(client, 500, 3));
+
+            MsgResponse response = new MsgResponse();
+            response.ReadDiscreteInputsResponse_Set(SlaveProcess.Exchange(client, new MsgRequest().ReadDiscreteInputsRequest_Build(7, 1, 0, 3)));
+            Assert.Equal(new byte[] { 1, 1, 1 }, response.ReadDiscreteInputsResponse_GetValues(3));
+
+            Assert.Equal(new ushort[] { 7 }, ReadRegisters(client, Request.read_holding_registers, 10, 1));
+            Assert.Equal(ReadRegisters(client, Request.read_holding_registers, 0, 1), ReadRegisters(client, Request.read_input_registers, 0, 1));
+            Assert.Equal(new ushort[] { 0, 0 }, ReadRegisters(client, Request.read_general_registers, 900, 2));
+        }
+    }
+
+    [Fact]
+    public void WritesAreReadBack()
+    {
+        using (TcpClient client = _program.Connect())
+        {
+            MsgResponse response = new MsgResponse();
+            response.WriteSingleCoilResponse_Set(SlaveProcess.Exchange(client, new MsgRequest().WriteSingleCoilRequest_Build(8, 1, 600, 0)));
+            Assert.Equal(600, response.WriteSingleCoilResponse_GetStartingAddress());
+            response.WriteMultipleCoilsResponse_Set(SlaveProcess.Exchange(client,
+                new MsgRequest().WriteMultipleCoilsRequest_Build(9, 1, 601, 3, new byte[] { 1, 0, 0 })));
+            Assert.Equal(3, response.WriteMultipleCoilsResponse_GetQuantity());
+            Assert.Equal(new byte[] { 0, 1, 0, 0 }, ReadCoils(client, 600, 4));
+
+            SlaveProcess.Exchange(client, new MsgRequest().WriteSingleRegisterRequest_Build(10, 1, 100, 17));
+            response.WriteMultipleRegistersResponse_Set(SlaveProcess.Exchange(client,
+                new MsgRequest().WriteMultipleRegistersRequest_Build(11, 1, 101, 2, new ushort[] { 18, 19 })));
+            Assert.Equal(2, response.WriteMultipleRegistersResponse_GetQuantity());
+            Assert.Equal(new ushort[] { 17, 18, 19 }, ReadRegisters(client, Request.read_holding_registers, 100, 3));
+
+            response.WriteMultipleRegistersResponse_Set(SlaveProcess.Exchange(client, WithFunctionCode(
+                new MsgRequest().WriteMultipleRegistersRequest_Build(12, 1, 20, 2, new ushort[] { 5, 6 }), Request.write_general_registers)));
+            Assert.Equal(2, response.WriteMultipleRegistersResponse_GetQuantity());
+            Assert.Equal(new ushort[] { 5, 6 }, ReadRegisters(client, Request.read_general_registers, 20, 2));
+
+            response.ReadWriteMultipleRegistersResponse_Set(SlaveProcess.Exchange(client,
+                new MsgRequest().ReadWriteMultipleRegistersRequest_Build(13, 1, 120, 2, new ushort[] { 30, 31 })));
+            Assert.Equal(new ushort[] { 30, 31 }, response.ReadWriteMultipleRegistersResponse_GetValues(2));
+            Assert.Equal(new ushort[] { 30, 31 }, ReadRegisters(client, Request.read_holding_registers, 120, 2));
+        }
+    }
+
+    [Fact]
+    public void DiagnosticsAnswer()
+    {
+        using (TcpClient client = _program.Connect())
+        {
+            byte[] status = SlaveProcess.Exchange(client, Frame(Request.read_exception_status_coils));
+            Assert.Equal(Request.read_exception_status_coils, Modbus.Modbus_GetFunctionCode(status));
+            Assert.Equal(0, status[Modbus.MODBUS_LENGTH]);
+
+            byte[] echo = SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.return_query_data, 0x1234));
+            Assert.Equal(new ushort[] { Request.return_query_data, 0x1234 }, new[] { Word(echo, 0), Word(echo, 1) });
+            Assert.Equal(0, Word(SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.return_diagnostic_register, 0)), 1));
+
+            // The counters start at their index: counter 7 (overrun, sub-function 18) at 7 and
+            // counter 2 (bus exception errors, sub-function 13) at 2.
+            Assert.Equal(7, Word(SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.return_bus_character_and_overrun_count, 0)), 1));
+            Assert.Equal(Request.clear_overrun_counter_and_flag, Word(SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.clear_overrun_counter_and_flag, 0)), 0));
+            Assert.Equal(0, Word(SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.return_bus_character_and_overrun_count, 0)), 1));
+            Assert.Equal(2, Word(SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.return_bus_exception_error_count, 0)), 1));
+            SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.clear_counters_and_diagnostic_register, 0));
+            Assert.Equal(0, Word(SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.return_bus_exception_error_count, 0)), 1));
+
+            byte[] unknown = SlaveProcess.Exchange(client, Frame(Request.diagnostic, Request.change_ascii_input_delimiter, 0));
+            Assert.Equal(Request.diagnostic + 0x80, Modbus.Modbus_GetFunctionCode(unknown));
+            Assert.Equal((byte)EXCEPTION_CODE.ILLEGAL_DATA_VALUE, unknown[Modbus.MODBUS_LENGTH]);
+
+            // Force listen only mode (8/4) closes the link without a reply.
+            NetworkStream stream = client.GetStream();
+            byte[] frame = Frame(Request.diagnostic, Request.force_listen_only_mode, 0);
+            stream.Write(frame, 0, frame.Length);
+            Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+        }
+    }
+
+    [Fact]
+    public void ResponseDescribesTheValuesOfARead()
+    {
+        Request request = new Request();
+        request.parseMessage(new MsgRequest().ReadHoldingRegistersRequest_Build(1, 1, 10, 2));
+        Response response = new Response(1, 1, Request.read_holding_registers, new ushort[] { 5, 6 });
+        Assert.Equal("HR[10]=5" + Environment.NewLine + "HR[11]=6" + Environment.NewLine, response.response_string(request));
     }
 }

@@ -374,6 +374,7 @@ namespace calmeDor.Communication
                             {
                                 try
                                 {
+                                    v = _remote_object.readCoils(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
                                 catch
@@ -1070,7 +1071,7 @@ namespace calmeDor.Communication
 
                             }
                         }    
-                        resp = new Response(r.transactionID, _id, r.function_code, r.starting_address, r.short_value);
+                        resp = new Response(r.transactionID, _id, r.function_code, r.starting_address, r.quantity);
                         break;
                     }
 

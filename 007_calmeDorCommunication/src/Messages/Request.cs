@@ -320,7 +320,7 @@ namespace calmeDor.Communication.Messages
             Messages.MsgRequest msg = new MsgRequest();
             msg.ReadWriteMultipleRegistersRequest_Set(frame);
             _starting_address = msg.ReadWriteMultipleRegistersRequest_GetStartingAddress();
-            _quantity = msg.ReadWriteMultipleRegistersRequest_GetStartingAddress();
+            _quantity = msg.ReadWriteMultipleRegistersRequest_GetQuantity();
             _count = msg.ReadWriteMultipleRegistersRequest_GetCount();
             _short_value = msg.ReadWriteMultipleRegistersRequest_GetValues(_quantity);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 
 
 
@@ -46,8 +47,8 @@ namespace calmeDor.Communication.Messages
         }
 
         /// <summary>
-        /// Keeps val only for the listed function codes. For any other code _short_response stays
-        /// null, and a later build that indexes it will throw.
+        /// Keeps val only for the listed function codes, general registers (30) among them. For
+        /// any other code _short_response stays null, and a later build that indexes it will throw.
         /// </summary>
         public Response(ushort tID, byte id, byte fc, ushort[] val)
         {
@@ -59,6 +60,7 @@ namespace calmeDor.Communication.Messages
                 || _function_code == Messages.FunctionCodes.READ_INPUT_REGISTERS
                 || _function_code == Messages.FunctionCodes.WRITE_SINGLE_COIL
                 || _function_code == Messages.FunctionCodes.READ_WRITE_MULTIPLE_REGISTERS
+                || _function_code == Request.read_general_registers
                 )
             {
                 _short_response = val;
@@ -306,8 +308,8 @@ namespace calmeDor.Communication.Messages
         }
 
         /// <summary>
-        /// Each register takes two bytes. Example: 3 registers give _count = 6 and _length = 2 + 6
-        /// = 8.
+        /// Each register takes two bytes. Example: 3 registers give _count = 6 and _length = 3 + 6
+        /// = 9 (unit id, function code and count before the values).
         /// </summary>
         public byte[] buildReadShortFrame()
         {
@@ -317,7 +319,7 @@ namespace calmeDor.Communication.Messages
 
             _count = (byte)(_short_response.Length * 2);
 
-            _length = (ushort)(2 + _count);
+            _length = (ushort)(3 + _count);
 
             frame.AddRange(buildMbapHeader(_length));
             frame.Add(_function_code);
@@ -389,9 +391,7 @@ namespace calmeDor.Communication.Messages
         }
 
         /// <summary>
-        /// new BitArray(byte[]) makes eight bits from each byte, not one bit per element. CopyTo
-        /// then needs the bits to fit in the single target byte, so _boolean_response may hold at
-        /// most one byte, or CopyTo throws.
+        /// Packs one bit a coil, so the eight exception status coils fill the single status byte.
         /// </summary>
         public byte[] buildReadExceptionStatusCoilsFrame()
         {
@@ -400,7 +400,7 @@ namespace calmeDor.Communication.Messages
             _length = 3;
 
 
-            BitArray b = new BitArray(_boolean_response);
+            BitArray b = new BitArray(_boolean_response.Select(c => c != 0).ToArray());
             byte[] temp = new byte[1];
 
             b.CopyTo(temp, 0);
