@@ -8,12 +8,13 @@ using System.Threading;
 // register once a process): memory server, Modbus slave and PLC, on free loopback ports.
 public class SlaveProcess : IDisposable
 {
-    public readonly int port = RemotingTests.FreePort();
+    public readonly int port;
     readonly string _work_dir;
     readonly Process _process;
 
-    public SlaveProcess(string code_type, string code_param)
+    public SlaveProcess(string code_type, string code_param, int modbus_port = 0)
     {
+        port = modbus_port > 0 ? modbus_port : RemotingTests.FreePort();
         _work_dir = Path.Combine(Path.GetTempPath(), "slave" + port);
         Directory.CreateDirectory(_work_dir);
         _process = Process.Start(new ProcessStartInfo

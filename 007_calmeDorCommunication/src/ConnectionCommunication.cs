@@ -82,6 +82,8 @@ namespace calmeDor.Communication
                  SenderThreads[i] = new Thread(new ParameterizedThreadStart(runSender));
                  SenderThreads[i].Start(i);
              }
+             CommunicatorThread = new Thread(new ThreadStart(new ConnectionSupervisor(this).runSupervisor));
+             CommunicatorThread.Start();
         }
 
         /**
