@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using calmeDor.Communication.Messages;
@@ -49,6 +50,16 @@ public class ModbusTests : IClassFixture<ExampleProgram>
         {
             AssertServesLogic(program, 5);
         }
+    }
+
+    [Fact]
+    public void TheProgramLogsToItsLogFileAndTheScreen()
+    {
+        string line = "Started listener thread (port " + _program.port + ")";
+        Assert.Contains(line, File.ReadAllText(Path.Combine(_program.work_dir, "PLC_1.log")));
+        for (int tries = 0; !_program.Output().Contains(line) && tries < 50; tries++)
+            Thread.Sleep(100);
+        Assert.Contains(line, _program.Output());
     }
 
     [Fact]

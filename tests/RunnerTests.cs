@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 public class RunnerTests
@@ -78,6 +79,21 @@ public class RunnerTests
 
         AssertRunsLogic(new PLCNetDllLoader.PLCNetLoader("net", 1), assembly);
         Assert.False(new PLCNetDllLoader.PLCNetLoader("missing", 2).initialize(OutputFile("missing.dll")));
+    }
+
+    [Fact]
+    public void PLCCodeScansTheRunnerThatCodeTypeNames()
+    {
+        calmeDor.Communication.PLCCode plc = new calmeDor.Communication.PLCCode(null, 3, 20, "PLCRunner", OutputFile("PLCDynamicCode.cs"));
+        Assert.True(plc.initialize());
+        Assert.Equal("3", plc.getName());
+        plc.writeHoldingRegisters(0, new ushort[] { 4 });
+        Thread.Sleep(300);
+        Assert.Equal(new ushort[] { 4, 8 }, plc.readHoldingRegisters(0, 1));
+        plc.destroy();
+
+        Assert.False(new calmeDor.Communication.PLCCode(null, 4, 20, "PLCUnknown", "").initialize());
+        Assert.False(new calmeDor.Communication.PLCCode(null, 5, 20, "PLCLoader", OutputFile("missing.so")).initialize());
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 // The program as its Main joins it, started as a process of its own (its Remoting channels
@@ -9,17 +10,18 @@ using System.Threading;
 public class SlaveProcess : IDisposable
 {
     public readonly int port;
-    readonly string _work_dir;
+    public readonly string work_dir;
     readonly Process _process;
+    readonly StringBuilder _output = new StringBuilder();
 
     public SlaveProcess(string code_type, string code_param, int modbus_port = 0)
     {
         port = modbus_port > 0 ? modbus_port : RemotingTests.FreePort();
-        _work_dir = Path.Combine(Path.GetTempPath(), "slave" + port);
-        Directory.CreateDirectory(_work_dir);
+        work_dir = Path.Combine(Path.GetTempPath(), "slave" + port);
+        Directory.CreateDirectory(work_dir);
         _process = Process.Start(new ProcessStartInfo
         {
-            WorkingDirectory = _work_dir,
+            WorkingDirectory = work_dir,
             FileName = "mono",
             Arguments = "\"" + RunnerTests.OutputFile("calmeDorCommunication.exe") + "\" " + port + " 127.0.0.1 "
                 + RemotingTests.FreePort() + " 1 50 " + code_type + " \"" + code_param + "\"",
@@ -27,7 +29,7 @@ public class SlaveProcess : IDisposable
             RedirectStandardInput = true,
             RedirectStandardOutput = true
         });
-        _process.OutputDataReceived += (sender, line) => { };
+        _process.OutputDataReceived += (sender, line) => { lock (_output) _output.AppendLine(line.Data); };
         _process.BeginOutputReadLine();
 
         for (int tries = 0; ; tries++)
@@ -44,6 +46,13 @@ public class SlaveProcess : IDisposable
                 Thread.Sleep(100);
             }
         }
+    }
+
+    // What the program has written to the screen so far.
+    public string Output()
+    {
+        lock (_output)
+            return _output.ToString();
     }
 
     public TcpClient Connect()
@@ -84,6 +93,6 @@ public class SlaveProcess : IDisposable
         if (!_process.WaitForExit(10000))
             _process.Kill();
         _process.WaitForExit();
-        Directory.Delete(_work_dir, true);
+        Directory.Delete(work_dir, true);
     }
 }
