@@ -62,7 +62,14 @@ public class RunnerTests
     [Fact]
     public void PLCLoaderRunsNativeLogic()
     {
-        AssertRunsLogic(new PLCDllLoader.PLCLoader("loader", 1), OutputFile("libcontrol.so"));
+        PLCDllLoader.PLCLoader plc = new PLCDllLoader.PLCLoader("loader", 1);
+        AssertRunsLogic(plc, OutputFile("libcontrol.so"));
+        // Once destroyed, the loader loads the library again and runs none of a freed one.
+        plc.destroy();
+        Assert.True(plc.initialize(OutputFile("libcontrol.so")));
+        plc.destroy();
+        plc.destroy();
+        Assert.Throws<NullReferenceException>(() => plc.execStep());
         Assert.False(new PLCDllLoader.PLCLoader("missing", 2).initialize(OutputFile("missing.so")));
     }
 

@@ -33,11 +33,13 @@ namespace PLCDllLoader
                 return false;
             }
 
-            // The handle is stored before it is checked. After this point, another call returns
-            // false even if a later lookup in this call fails.
+            // The handle is stored before it is checked. A library that fails to load leaves no
+            // handle; after a load, another call returns false even if a later lookup in this call
+            // fails.
             _h_module = PLCDLLWrapper.LoadLibrary(file_name);
             if (_h_module <= 0)
             {
+                _h_module = -1;
                 return false;
             }
 
@@ -81,12 +83,15 @@ namespace PLCDllLoader
 
             //Free the library:
             PLCDLLWrapper.FreeLibrary(_h_module);
+            _h_module = -1;
+            _init = null;
+            _exec_step = null;
 
         }
 
         /// <summary>
         /// Runs one cycle of the native logic on the shared memory. Until initialize has succeeded,
-        /// _exec_step is null and this call throws NullReferenceException.
+        /// and again after destroy, _exec_step is null and this call throws NullReferenceException.
         /// </summary>
         public void execStep()
         {

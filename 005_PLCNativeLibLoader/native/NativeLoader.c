@@ -14,12 +14,12 @@ typedef void (*flags_function)(unsigned char*, unsigned char*, unsigned char*, u
 
 static void* programs[MAX_PROGRAMS + 1];
 
-static int isLoaded(int64_t id)
+static int isLoaded(int32_t id)
 {
     return id >= 1 && id <= MAX_PROGRAMS && NULL != programs[id];
 }
 
-static void* findExport(int64_t id, const char* name)
+static void* findExport(int32_t id, const char* name)
 {
     if (!isLoaded(id))
         return NULL;
@@ -57,7 +57,7 @@ int32_t loadLibrary(const char* name)
     return NULL == programs[id] ? 0 : id;
 }
 
-void cleanup(int64_t id)
+void cleanup(int32_t id)
 {
     if (!isLoaded(id))
         return;

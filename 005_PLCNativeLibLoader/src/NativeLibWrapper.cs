@@ -16,7 +16,7 @@ namespace PLCNativeLibLoader
 
 		/// exported cleanup.
 		[DllImport("NativeLoader.dll", EntryPoint = "cleanup")]
-		public static extern void cleanup(Int64 id);
+		public static extern void cleanup(Int32 id);
 
 		/// exported initialize.
 		[DllImport("NativeLoader.dll", EntryPoint = "initialize")]

@@ -33,10 +33,10 @@ namespace PLCNativeLibLoader
 			}
 
 			this._h_module = NativeLibWrapper.loadLibrary(file_name);
-			// Zero and negative ids both count as failure, and the failed id stays stored, so
-			// later initialize calls return false.
+			// Zero and negative ids both count as failure, and leave no program loaded.
 			if (0 >= this._h_module)
 			{
+				this._h_module = -1;
 				return false;
 			}
 
