@@ -71,12 +71,13 @@ namespace PLCCodeRunner
 
 			try
 			{
-			    // An exception here is only logged, and initialize still returns true.
+			    // An exception here is logged, and initialize fails.
 			    object obj = _dyn_func.GetType().InvokeMember("initialize", BindingFlags.InvokeMethod, null, _dyn_func, args );
 			}
 			catch (System.Exception exp)
 			{
 				MessageLogger.instance.logErrorMessage( exp.Message, true );
+				return false;
 			}
 
 			return true;

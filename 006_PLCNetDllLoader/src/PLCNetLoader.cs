@@ -137,15 +137,15 @@ namespace PLCNetDllLoader
                 _plc_mem.general_register
             };
 
-            // Any exception from the scan is swallowed, including a NullReferenceException when
-            // initialize never succeeded, so a failing program leaves the memory unchanged for
-            // that cycle and the caller gets no signal.
+            // An exception from the scan, including a NullReferenceException when initialize
+            // never succeeded, is logged, and the next scan runs as usual.
             try
             {
                 Object res = _m_exec_step.Invoke(_inst, obj);
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                PLCBase.MessageLogger.instance.logErrorMessage(exp.Message, true);
             }
         }
 
