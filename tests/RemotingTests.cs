@@ -18,6 +18,7 @@ public class RemotingTests
     }
 
     static IPLCRemoting _remote;
+    static int _port;
 
     // The server registers its channel and service once a process. It is started in statistics
     // mode, which sizes the counters for two PLCs, and then left in plain mode until a test
@@ -26,11 +27,11 @@ public class RemotingTests
     {
         if (_remote == null)
         {
-            int port = FreePort();
+            _port = FreePort();
             PLCRemotingSV._stat_plc_count = 2;
-            PLCRemotingSV.instance.initRemotingServer(port);
+            PLCRemotingSV.instance.initRemotingServer(_port);
             PLCRemotingSV._stat_plc_count = 0;
-            _remote = (IPLCRemoting)Activator.GetObject(typeof(IPLCRemoting), "tcp://127.0.0.1:" + port + "/PLCMemoryRemoting");
+            _remote = (IPLCRemoting)Activator.GetObject(typeof(IPLCRemoting), "tcp://127.0.0.1:" + _port + "/PLCMemoryRemoting");
         }
         return _remote;
     }
@@ -48,6 +49,9 @@ public class RemotingTests
         Assert.Equal(new byte[] { 0 }, remote.readCoils("B", 0, 0));
         Assert.Equal(new ushort[] { 0, 0 }, remote.readHoldingRegisters("A", 5, 6));
         Assert.Null(remote.readHoldingRegisters("unknown", 5, 6));
+
+        // The memory is served to this machine's 127.0.0.1 alone, not to another address.
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.2", _port));
     }
 
     [Fact]

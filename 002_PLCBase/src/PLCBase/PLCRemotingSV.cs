@@ -47,6 +47,8 @@ namespace PLCBase
 			IDictionary prop = new Hashtable();
 			prop["port"] = port;
 			prop["name"] = "channelBase";
+			// The memory is served without authentication, so only this machine may connect.
+			prop["rejectRemoteRequests"] = true;
 
 			TcpChannel tcp_channel = new TcpChannel(prop, null, null);
             ChannelServices.RegisterChannel(tcp_channel, false);
