@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using calmeDor.Communication.Messages;
@@ -63,7 +64,7 @@ public class ModbusTests : IClassFixture<ExampleProgram>
     }
 
     [Fact]
-    public void AnUnknownFunctionCodeGetsTheExceptionReply()
+    public void AnUnknownFunctionCodeOrAddressGetsTheExceptionReply()
     {
         byte[] frame = new MsgRequest().ReadHoldingRegistersRequest_Build(3, 1, 0, 1);
         Modbus.Modbus_SetFunctionCode(ref frame, 99);
@@ -72,6 +73,12 @@ public class ModbusTests : IClassFixture<ExampleProgram>
             byte[] reply = SlaveProcess.Exchange(client, frame);
             Assert.Equal(99 + 0x80, Modbus.Modbus_GetFunctionCode(reply));
             Assert.Equal((byte)EXCEPTION_CODE.ILLEGAL_FUNCTION, reply[Modbus.MODBUS_LENGTH]);
+
+            // The PLC has 1000 registers: a read past them is refused, and the link goes on.
+            reply = SlaveProcess.Exchange(client, new MsgRequest().ReadHoldingRegistersRequest_Build(4, 1, 2000, 1));
+            Assert.Equal(Request.read_holding_registers + 0x80, Modbus.Modbus_GetFunctionCode(reply));
+            Assert.Equal((byte)EXCEPTION_CODE.ILLEGAL_DATA_VALUE, reply[Modbus.MODBUS_LENGTH]);
+            Assert.Equal(new ushort[] { 7 }, ReadRegisters(client, Request.read_holding_registers, 10, 1));
         }
     }
 
@@ -82,13 +89,13 @@ public class ModbusTests : IClassFixture<ExampleProgram>
         byte[] frame = new byte[Modbus.MODBUS_LENGTH + 2 * words.Length];
         Modbus.Modbus_SetModbusValues(ref frame, 4, (ushort)frame.Length, 1, function_code);
         for (int i = 0; i < words.Length; i++)
-            BitConverter.GetBytes(words[i]).CopyTo(frame, Modbus.MODBUS_LENGTH + 2 * i);
+            Modbus.GetBytes(words[i]).CopyTo(frame, Modbus.MODBUS_LENGTH + 2 * i);
         return frame;
     }
 
     static ushort Word(byte[] reply, int index)
     {
-        return BitConverter.ToUInt16(reply, Modbus.MODBUS_LENGTH + 2 * index);
+        return Modbus.ToUInt16(reply, Modbus.MODBUS_LENGTH + 2 * index);
     }
 
     static byte[] WithFunctionCode(byte[] frame, byte function_code)
@@ -155,6 +162,11 @@ public class ModbusTests : IClassFixture<ExampleProgram>
             Assert.Equal(2, response.WriteMultipleRegistersResponse_GetQuantity());
             Assert.Equal(new ushort[] { 5, 6 }, ReadRegisters(client, Request.read_general_registers, 20, 2));
 
+            // The most registers that one request may write (123) and read (125).
+            ushort[] values = Enumerable.Range(1000, 123).Select(v => (ushort)v).ToArray();
+            SlaveProcess.Exchange(client, new MsgRequest().WriteMultipleRegistersRequest_Build(14, 1, 300, 123, values));
+            Assert.Equal(values.Concat(new ushort[2]), ReadRegisters(client, Request.read_holding_registers, 300, 125));
+
             response.ReadWriteMultipleRegistersResponse_Set(SlaveProcess.Exchange(client,
                 new MsgRequest().ReadWriteMultipleRegistersRequest_Build(13, 1, 120, 2, new ushort[] { 30, 31 })));
             Assert.Equal(new ushort[] { 30, 31 }, response.ReadWriteMultipleRegistersResponse_GetValues(2));
@@ -194,6 +206,44 @@ public class ModbusTests : IClassFixture<ExampleProgram>
             stream.Write(frame, 0, frame.Length);
             Assert.Equal(0, stream.Read(new byte[1], 0, 1));
         }
+    }
+
+    // The frames of a master that follows the Modbus layout, 16-bit fields high byte first.
+    [Fact]
+    public void AStandardMasterGetsStandardReplies()
+    {
+        using (TcpClient client = _program.Connect())
+        {
+            Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 5, 1, 3, 2, 0, 7 },
+                SlaveProcess.Exchange(client, new byte[] { 0, 1, 0, 0, 0, 6, 1, 3, 0, 10, 0, 1 }));
+            byte[] coil_on = { 0, 2, 0, 0, 0, 6, 1, 5, 0x02, 0xBC, 0xFF, 0 };
+            Assert.Equal(coil_on, SlaveProcess.Exchange(client, coil_on));
+            Assert.Equal(new byte[] { 0, 3, 0, 0, 0, 4, 1, 1, 1, 1 },
+                SlaveProcess.Exchange(client, new byte[] { 0, 3, 0, 0, 0, 6, 1, 1, 0x02, 0xBC, 0, 1 }));
+            byte[] restart = { 0, 4, 0, 0, 0, 6, 1, 8, 0, 1, 0, 0 };
+            Assert.Equal(restart, SlaveProcess.Exchange(client, restart));
+        }
+    }
+
+    [Fact]
+    public void TheFrameLibraryLaysFramesOutAsModbusDoes()
+    {
+        MsgRequest request = new MsgRequest();
+        Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 6, 1, 5, 0x02, 0x58, 0xFF, 0 }, request.WriteSingleCoilRequest_Build(1, 1, 600, 1));
+        Assert.Equal(new byte[] { 0, 2, 0, 0, 0, 9, 1, 15, 0, 20, 0, 10, 2, 0x0D, 0x03 },
+            request.WriteMultipleCoilsRequest_Build(2, 1, 20, 10, new byte[] { 1, 0, 1, 1, 0, 0, 0, 0, 1, 1 }));
+        Assert.Equal(new byte[] { 0, 3, 0, 0, 0, 15, 1, 23, 0, 120, 0, 2, 0, 120, 0, 2, 4, 0, 30, 0, 31 },
+            request.ReadWriteMultipleRegistersRequest_Build(3, 1, 120, 2, new ushort[] { 30, 31 }));
+        // The most coils that one request may write fill 246 bytes.
+        byte[] coils = request.WriteMultipleCoilsRequest_Build(4, 1, 0, 1968, new byte[1968]);
+        Assert.Equal(13 + 246, coils.Length);
+        Assert.Equal(7 + 246, Modbus.Modbus_GetFrameLength(coils));
+
+        byte[] reply = { 0, 5, 0, 0, 0, 7, 1, 3, 4, 0x01, 0x02, 0x03, 0x04 };
+        Assert.Equal(7, Modbus.Modbus_GetFrameLength(reply));
+        MsgResponse response = new MsgResponse();
+        response.ReadHoldingRegistersResponse_Set(reply);
+        Assert.Equal(new ushort[] { 0x0102, 0x0304 }, response.ReadHoldingRegistersResponse_GetValues(2));
     }
 
     [Fact]

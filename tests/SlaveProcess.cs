@@ -68,7 +68,7 @@ public class SlaveProcess : IDisposable
         NetworkStream stream = client.GetStream();
         stream.Write(frame, 0, frame.Length);
         byte[] header = ReadBytes(stream, 6);
-        byte[] reply = new byte[6 + BitConverter.ToUInt16(header, 4)];
+        byte[] reply = new byte[6 + calmeDor.Communication.Messages.Modbus.Modbus_GetFrameLength(header)];
         header.CopyTo(reply, 0);
         ReadBytes(stream, reply.Length - 6).CopyTo(reply, 6);
         return reply;

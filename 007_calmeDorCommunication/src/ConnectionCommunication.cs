@@ -172,7 +172,7 @@ namespace calmeDor.Communication
                         bytesTotal += bytesRec;
                         if ( (bytesTotal >= headerLen) && (!bLengthFound) )
                         {
-                            LengthNeed = headerLen + BitConverter.ToUInt16(buf, (int)nLengthShift);
+                            LengthNeed = headerLen + Messages.Modbus.ToUInt16(buf, (int)nLengthShift);
                             bLengthFound = true;
                             if (LengthNeed > MESSAGE_MAXSIZE)
                             {

@@ -218,7 +218,7 @@ namespace calmeDor.Communication
                     byte[] frame = readFrame(network_stream);
                     req.parseMessage(frame);
 
-                    this._ctr_rcvd++;
+                    Interlocked.Increment(ref this._ctr_rcvd);
                     ctr++;
 
                     ts = DateTime.Now - dt;
@@ -250,7 +250,6 @@ namespace calmeDor.Communication
                 catch
                 {
                     resp = new Response(req.transactionID, _id, (byte)(req.function_code + 0x80), (byte)EXCEPTION_CODE.ILLEGAL_DATA_VALUE);
-                    break;
                 }
 
                 // Send MODBUS/TCP : Response
@@ -258,7 +257,7 @@ namespace calmeDor.Communication
                 try
                 {
                     network_stream.Write(frame2, 0, frame2.Length);
-                    this._ctr_sent++;
+                    Interlocked.Increment(ref this._ctr_sent);
                 }
                 catch
                 {
@@ -310,7 +309,7 @@ namespace calmeDor.Communication
             }
 
             // 残り長さ
-            ushort len = BitConverter.ToUInt16(temp, 4);
+            ushort len = Modbus.ToUInt16(temp, 4);
             if (len > temp.Length - total_len)
             {
                 throw new IOException("Frame length exceeds buffer size");
@@ -377,7 +376,7 @@ namespace calmeDor.Communication
                                     v = _remote_object.readCoils(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -403,7 +402,7 @@ namespace calmeDor.Communication
                                     v = _remote_object.readDiscreteInputs(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -429,7 +428,7 @@ namespace calmeDor.Communication
                                     vu = _remote_object.readHoldingRegisters(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -455,7 +454,7 @@ namespace calmeDor.Communication
                                     d = _remote_object.readGeneralRegisters(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -486,7 +485,7 @@ namespace calmeDor.Communication
                                     vu = _remote_object.readInputRegisters(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -515,7 +514,7 @@ namespace calmeDor.Communication
                                     _remote_object.writeCoils(_plc_id, r.starting_address, v);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -545,7 +544,7 @@ namespace calmeDor.Communication
                                     _remote_object.writeHoldingRegisters(_plc_id, r.starting_address, vu);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -570,7 +569,7 @@ namespace calmeDor.Communication
                                     v = _remote_object.readExceptionStatusCoils(_plc_id, 0, _num_exception_status_coils-1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -626,7 +625,7 @@ namespace calmeDor.Communication
                                                 v = _remote_object.readDiagnosticRegisters(_plc_id, 0, _num_diagnostic_register_bits - 1);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -664,7 +663,7 @@ namespace calmeDor.Communication
                                                 _remote_object.writeDiagnosticRegisters(_plc_id, 0, v);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -681,7 +680,7 @@ namespace calmeDor.Communication
                                                     _remote_object.writeCounter(_plc_id, i, 0);
                                                     f = true;
                                                 }
-                                                catch
+                                                catch (RemotingException)
                                                 {
                                                     f = false;
                                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -708,7 +707,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 0);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -733,7 +732,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 1);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -758,7 +757,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 2);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -783,7 +782,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 3);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -808,7 +807,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 4);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -833,7 +832,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 5);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -858,7 +857,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 6);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -883,7 +882,7 @@ namespace calmeDor.Communication
                                                 v16 = _remote_object.readCounter(_plc_id, 7);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -907,7 +906,7 @@ namespace calmeDor.Communication
                                                 _remote_object.writeCounter(_plc_id, 7, 0);
                                                 f = true;
                                             }
-                                            catch
+                                            catch (RemotingException)
                                             {
                                                 f = false;
                                                 System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -947,7 +946,7 @@ namespace calmeDor.Communication
                                     _remote_object.writeCoils(_plc_id, r.starting_address, v);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -979,7 +978,7 @@ namespace calmeDor.Communication
                                     _remote_object.writeHoldingRegisters(_plc_id, r.starting_address, vu);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -1011,7 +1010,7 @@ namespace calmeDor.Communication
                                     _remote_object.writeHoldingRegisters(_plc_id, r.starting_address, vu);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -1031,7 +1030,7 @@ namespace calmeDor.Communication
                                     vu = _remote_object.readHoldingRegisters(_plc_id, r.starting_address, r.starting_address + r.quantity - 1);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second
@@ -1063,7 +1062,7 @@ namespace calmeDor.Communication
                                     _remote_object.writeGeneralRegisters(_plc_id, r.starting_address, d);
                                     f = true;
                                 }
-                                catch
+                                catch (RemotingException)
                                 {
                                     f = false;
                                     System.Threading.Thread.Sleep(1000);    // Wait for 1 second

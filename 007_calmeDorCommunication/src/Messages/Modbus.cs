@@ -34,33 +34,31 @@ namespace calmeDor.Communication.Messages
         //TransactionID
         public static void Modbus_SetTransactionID(ref byte[] MessageFrame, ushort TransactionID)
         {
-            // BitConverter writes the two bytes in host byte order. Modbus_GetTransactionID reads
-            // them back with the same order.
-            SetValue(ref MessageFrame, BitConverter.GetBytes(TransactionID), MODBUS_TRANSACTIONID_SHIFT, MODBUS_TRANSACTIONID_LENGTH);
+            SetValue(ref MessageFrame, GetBytes(TransactionID), MODBUS_TRANSACTIONID_SHIFT, MODBUS_TRANSACTIONID_LENGTH);
         }
         public static ushort Modbus_GetTransactionID(byte[] MessageFrame)
         {
-            return BitConverter.ToUInt16(GetValue(MessageFrame, MODBUS_TRANSACTIONID_SHIFT, MODBUS_TRANSACTIONID_LENGTH), 0);
+            return ToUInt16(GetValue(MessageFrame, MODBUS_TRANSACTIONID_SHIFT, MODBUS_TRANSACTIONID_LENGTH), 0);
         }
 
         //Protocol
         public static void Modbus_SetProtocol(ref byte[] MessageFrame, ushort Protocol)
         {
-            SetValue(ref MessageFrame, BitConverter.GetBytes(Protocol), MODBUS_PROTOCOL_SHIFT, MODBUS_PROTOCOL_LENGTH);
+            SetValue(ref MessageFrame, GetBytes(Protocol), MODBUS_PROTOCOL_SHIFT, MODBUS_PROTOCOL_LENGTH);
         }
         public static ushort Modbus_GetProtocol(byte[] MessageFrame)
         {
-            return BitConverter.ToUInt16(GetValue(MessageFrame, MODBUS_PROTOCOL_SHIFT, MODBUS_PROTOCOL_LENGTH), 0);
+            return ToUInt16(GetValue(MessageFrame, MODBUS_PROTOCOL_SHIFT, MODBUS_PROTOCOL_LENGTH), 0);
         }
 
         //FrameLength
         public static void Modbus_SetFrameLength(ref byte[] MessageFrame, ushort FrameLength)
         {
-            SetValue(ref MessageFrame, BitConverter.GetBytes(FrameLength), MODBUS_FRAMELENGTH_SHIFT, MODBUS_FRAMELENGTH_LENGTH);
+            SetValue(ref MessageFrame, GetBytes(FrameLength), MODBUS_FRAMELENGTH_SHIFT, MODBUS_FRAMELENGTH_LENGTH);
         }
         public static ushort Modbus_GetFrameLength(byte[] MessageFrame)
         {
-            return BitConverter.ToUInt16(GetValue(MessageFrame, MODBUS_FRAMELENGTH_SHIFT, MODBUS_FRAMELENGTH_LENGTH), 0);
+            return ToUInt16(GetValue(MessageFrame, MODBUS_FRAMELENGTH_SHIFT, MODBUS_FRAMELENGTH_LENGTH), 0);
         }
 
         //ID
@@ -102,6 +100,18 @@ namespace calmeDor.Communication.Messages
         #endregion
 
         #region Setters and Getters
+        /// <summary>
+        /// Modbus sends every 16-bit field high byte first, whatever the host's byte order.
+        /// </summary>
+        public static byte[] GetBytes(ushort value)
+        {
+            return new byte[] { (byte)(value >> 8), (byte)value };
+        }
+        public static ushort ToUInt16(byte[] value, int index)
+        {
+            return (ushort)((value[index] << 8) | value[index + 1]);
+        }
+
         /**
         * @brief Sets array values on message frame
         * @param[in] Message    - Modbus message frame

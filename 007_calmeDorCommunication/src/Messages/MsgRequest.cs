@@ -116,26 +116,26 @@ namespace calmeDor.Communication.Messages
 
         public void ReadRequest_SetStartingAddress(ushort address)
         {
-            // BitConverter writes the bytes in the machine's own byte order. The getters read with
-            // BitConverter too, so a value set here reads back unchanged on the same machine.
-            SetValue(ref ReadRequest, BitConverter.GetBytes(address), READREQUEST_ADDRESS_SHIFT, READREQUEST_ADDRESS_LENGTH);
+            // Modbus.GetBytes writes the high byte first, as the protocol does, and the getters
+            // read with Modbus.ToUInt16.
+            SetValue(ref ReadRequest, Modbus.GetBytes(address), READREQUEST_ADDRESS_SHIFT, READREQUEST_ADDRESS_LENGTH);
         }
 
         public ushort ReadRequest_GetStartingAddress()
         {
             byte[] value = GetValue(ReadRequest, READREQUEST_ADDRESS_SHIFT, READREQUEST_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void ReadRequest_SetQuantity(ushort quantity)
         {
-            SetValue(ref ReadRequest, BitConverter.GetBytes(quantity), READREQUEST_QUANTITY_SHIFT, READREQUEST_QUANTITY_LENGTH);
+            SetValue(ref ReadRequest, Modbus.GetBytes(quantity), READREQUEST_QUANTITY_SHIFT, READREQUEST_QUANTITY_LENGTH);
         }
 
         public ushort ReadRequest_GetQuantity()
         {
             byte[] value = GetValue(ReadRequest, READREQUEST_QUANTITY_SHIFT, READREQUEST_QUANTITY_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public byte[] ReadCoilsRequest_Build(ushort TransactionID, byte ID, ushort address, ushort quantity)
@@ -191,28 +191,27 @@ namespace calmeDor.Communication.Messages
 
         public void WriteSingleCoilRequest_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteSingleCoilRequest, BitConverter.GetBytes(address), WRITESINGLECOILREQUEST_ADDRESS_SHIFT, WRITESINGLECOILREQUEST_ADDRESS_LENGTH);
+            SetValue(ref WriteSingleCoilRequest, Modbus.GetBytes(address), WRITESINGLECOILREQUEST_ADDRESS_SHIFT, WRITESINGLECOILREQUEST_ADDRESS_LENGTH);
         }
 
         public ushort WriteSingleCoilRequest_GetStartingAddress()
         {
             byte[] value = GetValue(WriteSingleCoilRequest, WRITESINGLECOILREQUEST_ADDRESS_SHIFT, WRITESINGLECOILREQUEST_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void WriteSingleCoilRequest_SetValue(byte value)
         {
-            // The byte is widened to two bytes and both are copied to offsets 10 and 11. For
-            // example, 1 gives bytes 01 00 on a little-endian host.
-            SetValue(ref WriteSingleCoilRequest, BitConverter.GetBytes((Int16)value), WRITESINGLECOILREQUEST_VALUE_SHIFT, WRITESINGLECOILREQUEST_VALUE_LENGTH);
+            // The protocol's patterns go to offsets 10 and 11: 1 gives FF 00 (on), anything else
+            // 00 00 (off).
+            SetValue(ref WriteSingleCoilRequest, Modbus.GetBytes((ushort)(value == 1 ? 0xFF00 : 0)), WRITESINGLECOILREQUEST_VALUE_SHIFT, WRITESINGLECOILREQUEST_VALUE_LENGTH);
         }
 
         public byte WriteSingleCoilRequest_GetValue()
         {
             byte[] value = GetValue(WriteSingleCoilRequest, WRITESINGLECOILREQUEST_VALUE_SHIFT, WRITESINGLECOILREQUEST_VALUE_LENGTH);
-            // Only offset 10 is returned. On a little-endian host that is the low byte the setter
-            // wrote.
-            return value[0];
+            // Only offset 10 is read: FF (on) gives 1, anything else 0.
+            return (byte)(value[0] == 0xFF ? 1 : 0);
         }
 
         public byte[] WriteSingleCoilRequest_Build(ushort TransactionID, byte ID, ushort address, byte value)
@@ -237,24 +236,24 @@ namespace calmeDor.Communication.Messages
 
         public void WriteSingleRegisterRequest_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteSingleRegisterRequest, BitConverter.GetBytes(address), WRITESINGLEREGISTERREQUEST_ADDRESS_SHIFT, WRITESINGLEREGISTERREQUEST_ADDRESS_LENGTH);
+            SetValue(ref WriteSingleRegisterRequest, Modbus.GetBytes(address), WRITESINGLEREGISTERREQUEST_ADDRESS_SHIFT, WRITESINGLEREGISTERREQUEST_ADDRESS_LENGTH);
         }
 
         public ushort WriteSingleRegisterRequest_GetStartingAddress()
         {
             byte[] value = GetValue(WriteSingleRegisterRequest, WRITESINGLEREGISTERREQUEST_ADDRESS_SHIFT, WRITESINGLEREGISTERREQUEST_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void WriteSingleRegisterRequest_SetValue(ushort value)
         {
-            SetValue(ref WriteSingleRegisterRequest, BitConverter.GetBytes(value), WRITESINGLEREGISTERREQUEST_VALUE_SHIFT, WRITESINGLEREGISTERREQUEST_VALUE_LENGTH);
+            SetValue(ref WriteSingleRegisterRequest, Modbus.GetBytes(value), WRITESINGLEREGISTERREQUEST_VALUE_SHIFT, WRITESINGLEREGISTERREQUEST_VALUE_LENGTH);
         }
 
         public ushort WriteSingleRegisterRequest_GetValue()
         {
             byte[] value = GetValue(WriteSingleRegisterRequest, WRITESINGLEREGISTERREQUEST_VALUE_SHIFT, WRITESINGLEREGISTERREQUEST_VALUE_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public byte[] WriteSingleRegisterRequest_Build(ushort TransactionID, byte ID, ushort address, ushort value)
@@ -279,24 +278,24 @@ namespace calmeDor.Communication.Messages
 
         public void WriteMultipleCoilsRequest_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteMultipleCoilsRequest, BitConverter.GetBytes(address), WRITEMULTIPLECOILSREQUEST_ADDRESS_SHIFT, WRITEMULTIPLECOILSREQUEST_ADDRESS_LENGTH);
+            SetValue(ref WriteMultipleCoilsRequest, Modbus.GetBytes(address), WRITEMULTIPLECOILSREQUEST_ADDRESS_SHIFT, WRITEMULTIPLECOILSREQUEST_ADDRESS_LENGTH);
         }
 
         public ushort WriteMultipleCoilsRequest_GetStartingAddress()
         {
             byte[] value = GetValue(WriteMultipleCoilsRequest, WRITEMULTIPLECOILSREQUEST_ADDRESS_SHIFT, WRITEMULTIPLECOILSREQUEST_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void WriteMultipleCoilsRequest_SetQuantity(ushort quantity)
         {
-            SetValue(ref WriteMultipleCoilsRequest, BitConverter.GetBytes(quantity), WRITEMULTIPLECOILSREQUEST_QUANTITY_SHIFT, WRITEMULTIPLECOILSREQUEST_QUANTITY_LENGTH);
+            SetValue(ref WriteMultipleCoilsRequest, Modbus.GetBytes(quantity), WRITEMULTIPLECOILSREQUEST_QUANTITY_SHIFT, WRITEMULTIPLECOILSREQUEST_QUANTITY_LENGTH);
         }
 
         public ushort WriteMultipleCoilsRequest_GetQuantity()
         {
             byte[] value = GetValue(WriteMultipleCoilsRequest, WRITEMULTIPLECOILSREQUEST_QUANTITY_SHIFT, WRITEMULTIPLECOILSREQUEST_QUANTITY_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void WriteMultipleCoilsRequest_SetCount(byte count)
@@ -351,13 +350,10 @@ namespace calmeDor.Communication.Messages
 
         public byte[] WriteMultipleCoilsRequest_Build(ushort TransactionID, byte ID, ushort address, ushort quantity, byte[] values)
         {
-            // The count and the frame size follow the number of unpacked input values, one byte
-            // each. For example, 10 values give count 10 and a 23-byte frame, of which the packed
-            // bits fill only offsets 13 and 14.
-            byte count = (byte)(values.Length);
-            // The byte cast wraps when there are more than 242 values, which would give a frame
-            // too short for the fixed fields.
-            byte messLength = (byte)(13 + values.Length);
+            // The count and the frame size follow the packed bytes, eight values a byte. For
+            // example, 10 values give count 2 and a 15-byte frame.
+            byte count = (byte)((values.Length + 7) / 8);
+            ushort messLength = (ushort)(13 + count);
             WriteMultipleCoilsRequest = new byte[messLength];
             
             WriteMultipleCoilsRequest_SetModbusValues(TransactionID, ID);
@@ -382,24 +378,24 @@ namespace calmeDor.Communication.Messages
 
         public void WriteMultipleRegistersRequest_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteMultipleRegistersRequest, BitConverter.GetBytes(address), WRITEMULTIPLEREGISTERSREQUEST_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSREQUEST_ADDRESS_LENGTH);
+            SetValue(ref WriteMultipleRegistersRequest, Modbus.GetBytes(address), WRITEMULTIPLEREGISTERSREQUEST_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSREQUEST_ADDRESS_LENGTH);
         }
 
         public ushort WriteMultipleRegistersRequest_GetStartingAddress()
         {
             byte[] value = GetValue(WriteMultipleRegistersRequest, WRITEMULTIPLEREGISTERSREQUEST_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSREQUEST_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void WriteMultipleRegistersRequest_SetQuantity(ushort quantity)
         {
-            SetValue(ref WriteMultipleRegistersRequest, BitConverter.GetBytes(quantity), WRITEMULTIPLEREGISTERSREQUEST_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSREQUEST_QUANTITY_LENGTH);
+            SetValue(ref WriteMultipleRegistersRequest, Modbus.GetBytes(quantity), WRITEMULTIPLEREGISTERSREQUEST_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSREQUEST_QUANTITY_LENGTH);
         }
 
         public ushort WriteMultipleRegistersRequest_GetQuantity()
         {
             byte[] value = GetValue(WriteMultipleRegistersRequest, WRITEMULTIPLEREGISTERSREQUEST_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSREQUEST_QUANTITY_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void WriteMultipleRegistersRequest_SetCount(byte count)
@@ -419,9 +415,9 @@ namespace calmeDor.Communication.Messages
             List<byte> hexBytes = new List<byte>();
             for (int i = 0; i < values.Length; i++)
             {
-                // Each register becomes two bytes in machine byte order, in array order, so
+                // Each register becomes two bytes, high byte first, in array order, so
                 // register k occupies offsets 13+2k and 14+2k.
-                byteValues = BitConverter.GetBytes(values[i]);
+                byteValues = Modbus.GetBytes(values[i]);
                 hexBytes.AddRange(byteValues);
             }
 
@@ -437,7 +433,7 @@ namespace calmeDor.Communication.Messages
             // throws ArgumentException.
             for (int i = 0; i < quantity*2; i+=2)
             {
-                ushortValues[i / 2] = BitConverter.ToUInt16(values, i);
+                ushortValues[i / 2] = Modbus.ToUInt16(values, i);
             }
 
             return ushortValues;
@@ -449,9 +445,8 @@ namespace calmeDor.Communication.Messages
             // 19 bytes.
             byte count = (byte)((values.Length)*2);
 
-            // Both byte casts wrap: the count from 128 registers and the frame length from 122,
-            // leaving the frame too short for the values.
-            byte messLength = (byte)(WRITEMULTIPLEREGISTERSREQUEST_LENGTH + (values.Length) * 2);
+            // The count wraps from 128 registers, past the protocol's 123.
+            ushort messLength = (ushort)(WRITEMULTIPLEREGISTERSREQUEST_LENGTH + (values.Length) * 2);
             WriteMultipleRegistersRequest = new byte[messLength];
 
             WriteMultipleRegistersRequest_SetModbusValues(TransactionID, ID);
@@ -476,46 +471,46 @@ namespace calmeDor.Communication.Messages
 
         public void ReadWriteMultipleRegistersRequest_SetStartingAddress(ushort address)
         {
-            SetValue(ref ReadWriteMultipleRegistersRequest, BitConverter.GetBytes(address), READWRITEMULTIPLEREGISTERSREQUEST_ADDRESS_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_ADDRESS_LENGTH);
+            SetValue(ref ReadWriteMultipleRegistersRequest, Modbus.GetBytes(address), READWRITEMULTIPLEREGISTERSREQUEST_ADDRESS_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_ADDRESS_LENGTH);
         }
 
         public ushort ReadWriteMultipleRegistersRequest_GetStartingAddress()
         {
             byte[] value = GetValue(ReadWriteMultipleRegistersRequest, READWRITEMULTIPLEREGISTERSREQUEST_ADDRESS_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void ReadWriteMultipleRegistersRequest_SetQuantity(ushort quantity)
         {
-            SetValue(ref ReadWriteMultipleRegistersRequest, BitConverter.GetBytes(quantity), READWRITEMULTIPLEREGISTERSREQUEST_QUANTITY_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_QUANTITY_LENGTH);
+            SetValue(ref ReadWriteMultipleRegistersRequest, Modbus.GetBytes(quantity), READWRITEMULTIPLEREGISTERSREQUEST_QUANTITY_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_QUANTITY_LENGTH);
         }
 
         public ushort ReadWriteMultipleRegistersRequest_GetQuantity()
         {
             byte[] value = GetValue(ReadWriteMultipleRegistersRequest, READWRITEMULTIPLEREGISTERSREQUEST_QUANTITY_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_QUANTITY_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void ReadWriteMultipleRegistersRequest_SetWAddress(ushort w_address)
         {
-            SetValue(ref ReadWriteMultipleRegistersRequest, BitConverter.GetBytes(w_address), READWRITEMULTIPLEREGISTERSREQUEST_WADDRESS_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_WADDRESS_LENGTH);
+            SetValue(ref ReadWriteMultipleRegistersRequest, Modbus.GetBytes(w_address), READWRITEMULTIPLEREGISTERSREQUEST_WADDRESS_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_WADDRESS_LENGTH);
         }
 
         public ushort ReadWriteMultipleRegistersRequest_GetStartingWAddress()
         {
             byte[] value = GetValue(ReadWriteMultipleRegistersRequest, READWRITEMULTIPLEREGISTERSREQUEST_WADDRESS_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_WADDRESS_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void ReadWriteMultipleRegistersRequest_SetWQuantity(ushort w_quantity)
         {
-            SetValue(ref ReadWriteMultipleRegistersRequest, BitConverter.GetBytes(w_quantity), READWRITEMULTIPLEREGISTERSREQUEST_WQUANTITY_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_WQUANTITY_LENGTH);
+            SetValue(ref ReadWriteMultipleRegistersRequest, Modbus.GetBytes(w_quantity), READWRITEMULTIPLEREGISTERSREQUEST_WQUANTITY_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_WQUANTITY_LENGTH);
         }
 
         public ushort ReadWriteMultipleRegistersRequest_GetWQuantity()
         {
             byte[] value = GetValue(ReadWriteMultipleRegistersRequest, READWRITEMULTIPLEREGISTERSREQUEST_WQUANTITY_SHIFT, READWRITEMULTIPLEREGISTERSREQUEST_WQUANTITY_LENGTH);
-            return BitConverter.ToUInt16(value, 0);
+            return Modbus.ToUInt16(value, 0);
         }
 
         public void ReadWriteMultipleRegistersRequest_SetCount(byte count)
@@ -535,7 +530,7 @@ namespace calmeDor.Communication.Messages
             List<byte> hexBytes = new List<byte>();
             for (int i = 0; i < values.Length; i++)
             {
-                byteValues = BitConverter.GetBytes(values[i]);
+                byteValues = Modbus.GetBytes(values[i]);
                 hexBytes.AddRange(byteValues);
             }
 
@@ -553,7 +548,7 @@ namespace calmeDor.Communication.Messages
             {
                 // This needs quantity*2 bytes after offset 17. If the frame is shorter, ToUInt16
                 // throws.
-                ushortValues[i / 2] = BitConverter.ToUInt16(values, i);
+                ushortValues[i / 2] = Modbus.ToUInt16(values, i);
             }
 
             return ushortValues;
@@ -564,16 +559,15 @@ namespace calmeDor.Communication.Messages
             // Two bytes per register. For example, 4 registers give count 8 and a frame of 17+8 =
             // 25 bytes. The count wraps to 0 at 128 registers.
             byte count = (byte)((values.Length) * 2);
-            // The length is a byte, so values above 255 wrap and the frame becomes shorter than
-            // its fields.
-            byte messLength = (byte)(READWRITEMULTIPLEREGISTERSREQUEST_LENGTH + count);
+            ushort messLength = (ushort)(READWRITEMULTIPLEREGISTERSREQUEST_LENGTH + count);
             ReadWriteMultipleRegistersRequest = new byte[messLength];
 
-            // The write address and write quantity at offsets 12 to 15 are not set here, so they
-            // stay zero unless SetWAddress and SetWQuantity are called afterwards.
+            // The values are written from the same address that is read, one register each.
             ReadWriteMultipleRegistersRequest_SetModbusValues(TransactionID, ID);
             ReadWriteMultipleRegistersRequest_SetStartingAddress(address);
             ReadWriteMultipleRegistersRequest_SetQuantity(quantity);
+            ReadWriteMultipleRegistersRequest_SetWAddress(address);
+            ReadWriteMultipleRegistersRequest_SetWQuantity((ushort)values.Length);
             ReadWriteMultipleRegistersRequest_SetCount(count);
             ReadWriteMultipleRegistersRequest_SetValues(values);
 

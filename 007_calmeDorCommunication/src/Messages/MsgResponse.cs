@@ -54,16 +54,16 @@ namespace calmeDor.Communication.Messages
         public const byte WRITESINGLECOIL_FUNCTIONCODE                  = 5;
         public const byte WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH= 0x02;
         public const byte WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT = Modbus.MODBUS_LENGTH;
-        public const byte WRITESINGLECOILRESPONSE_VALUE_LENGTH          = 0x01;
+        public const byte WRITESINGLECOILRESPONSE_VALUE_LENGTH          = 0x02;
         public const byte WRITESINGLECOILRESPONSE_VALUE_SHIFT           = WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT + WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH;
         /// <summary>
-        /// The coil value field holds one byte. Only 0xFF reads back as "on"; any other byte reads
-        /// back as "off".
+        /// The coil value field echoes the request's FF 00 or 00 00. Only 0xFF in its first byte
+        /// reads back as "on"; any other byte reads back as "off".
         /// </summary>
         public const byte WRITESINGLECOILRESPONSE_VALUE_TRUE            = 0xFF;
         /// <summary>
-        /// The layout is 8 header bytes, a 2-byte address and a 1-byte value, so the whole frame is
-        /// 11 bytes.
+        /// The layout is 8 header bytes, a 2-byte address and a 2-byte value, so the whole frame is
+        /// 12 bytes.
         /// </summary>
         public const byte WRITESINGLECOILRESPONSE_LENGTH                = WRITESINGLECOILRESPONSE_VALUE_SHIFT + WRITESINGLECOILRESPONSE_VALUE_LENGTH;
 
@@ -225,12 +225,11 @@ namespace calmeDor.Communication.Messages
          */
         public byte[] ReadCoilsResponse_Build(ushort TransactionID, byte ID, byte[] values)
         {
-            // The byte casts wrap. This line and the next stay correct only while 9 + byteCount
-            // fits in a byte, which allows up to 1968 coils.
+            // The count is a byte, which allows up to 2040 coils.
             byte byteCount = (byte)((values.Length + 7) / 8);
             // The 9 is the 8 header bytes plus the count byte. For example, 10 coils give 9 + 2 =
             // 11 bytes, and the length field then holds 5.
-            byte ArrayLength = (byte)(9 + byteCount);
+            ushort ArrayLength = (ushort)(9 + byteCount);
             // Allocation must come first. SetModbusValues reads this array's length, and the later
             // setters copy into it.
             ReadCoilsResponse = new byte[ArrayLength];
@@ -339,11 +338,10 @@ namespace calmeDor.Communication.Messages
          */
         public byte[] ReadDiscreteInputsResponse_Build(ushort TransactionID, byte ID, byte[] values)
         {
-            // The casts wrap. 9 + byteCount must fit in a byte, which limits a reply to 1968
-            // inputs.
+            // The count is a byte, which limits a reply to 2040 inputs.
             byte byteCount = (byte)((values.Length + 7) / 8);
             // For example, 17 inputs give 9 + 3 = 12 bytes, and the length field then holds 6.
-            byte ArrayLength = (byte)(9 + byteCount);
+            ushort ArrayLength = (ushort)(9 + byteCount);
             ReadDiscreteInputsResponse = new byte[ArrayLength];
             ReadDiscreteInputsResponse_SetModbusValues(TransactionID, ID);
             ReadDiscreteInputsResponse_SetCount(byteCount);
@@ -390,13 +388,12 @@ namespace calmeDor.Communication.Messages
          */
         public void ReadHoldingRegistersResponse_SetValues(ushort[] values)
         {
-            // Each register becomes two bytes in the order BitConverter produces, which is the
-            // host byte order. ReadHoldingRegistersResponse_GetValues reads them back with the
-            // same order.
+            // Each register becomes two bytes, high byte first.
+            // ReadHoldingRegistersResponse_GetValues reads them back with the same order.
             List<byte> bytes = new List<byte>();
             for (int i = 0; i < values.Length; ++i)
             {
-                byte[] temp = BitConverter.GetBytes(values[i]);
+                byte[] temp = Modbus.GetBytes(values[i]);
                 bytes.AddRange(temp);
             }
 
@@ -432,7 +429,7 @@ namespace calmeDor.Communication.Messages
             // last byte.
             for (int i = 0; i < quantity * 2; i = i + 2)
             {
-                response[i / 2] = (BitConverter.ToUInt16(row_data, i));
+                response[i / 2] = (Modbus.ToUInt16(row_data, i));
             }
 
             return response;
@@ -447,11 +444,11 @@ namespace calmeDor.Communication.Messages
          */
         public byte[] ReadHoldingRegistersResponse_Build(ushort TransactionID, byte ID, ushort[] values)
         {
-            // Each register takes 2 bytes. The casts wrap unless 9 + byteCount fits in a byte,
-            // which allows at most 123 registers.
+            // Each register takes 2 bytes. The count is a byte, which allows at most 127
+            // registers.
             byte byteCount = (byte)(values.Length * 2);
             // For example, 3 registers give 9 + 6 = 15 bytes, and the length field then holds 9.
-            byte ArrayLength = (byte)(9 + byteCount);
+            ushort ArrayLength = (ushort)(9 + byteCount);
             ReadHoldingRegistersResponse = new byte[ArrayLength];
             ReadHoldingRegistersResponse_SetModbusValues(TransactionID, ID);
             ReadHoldingRegistersResponse_SetCount(byteCount);
@@ -498,12 +495,12 @@ namespace calmeDor.Communication.Messages
          */
         public void ReadInputRegistersResponse_SetValues(ushort[] values)
         {
-            // Registers are written in host byte order via BitConverter.
+            // Registers are written high byte first via Modbus.GetBytes.
             // ReadInputRegistersResponse_GetValues uses the same order.
             List<byte> bytes = new List<byte>();
             for (int i = 0; i < values.Length; ++i)
             {
-                byte[] temp = BitConverter.GetBytes(values[i]);
+                byte[] temp = Modbus.GetBytes(values[i]);
                 bytes.AddRange(temp);
             }
 
@@ -536,7 +533,7 @@ namespace calmeDor.Communication.Messages
             // throws.
             for (int i = 0; i < quantity * 2; i = i + 2)
             {
-                response[i / 2] = (BitConverter.ToUInt16(row_data, i));
+                response[i / 2] = (Modbus.ToUInt16(row_data, i));
             }
 
             return response;
@@ -551,10 +548,10 @@ namespace calmeDor.Communication.Messages
          */
         public byte[] ReadInputRegistersResponse_Build(ushort TransactionID, byte ID, ushort[] values)
         {
-            // Each register takes 2 bytes. The frame length stays correct only up to 123
-            // registers, because of the byte casts.
+            // Each register takes 2 bytes. The count is a byte, which allows at most 127
+            // registers.
             byte byteCount = (byte)(values.Length * 2);
-            byte ArrayLength = (byte)(9 + byteCount);
+            ushort ArrayLength = (ushort)(9 + byteCount);
             ReadInputRegistersResponse = new byte[ArrayLength];
             ReadInputRegistersResponse_SetModbusValues(TransactionID, ID);
             ReadInputRegistersResponse_SetCount(byteCount);
@@ -582,7 +579,7 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteSingleCoilResponse_SetModbusValues(ushort TransactionID, byte ID)
         {
-            // The length comes from the fixed 11-byte array, so the length field holds 5.
+            // The length comes from the fixed 12-byte array, so the length field holds 6.
             Modbus.Modbus_SetModbusValues(ref WriteSingleCoilResponse, TransactionID, (ushort)WriteSingleCoilResponse.Length, ID, WRITESINGLECOIL_FUNCTIONCODE);
         }
 
@@ -592,9 +589,9 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteSingleCoilResponse_SetStartingAddress(ushort address)
         {
-            // The address is written in the host byte order BitConverter uses.
+            // The address is written high byte first, as Modbus.GetBytes does.
             // WriteSingleCoilResponse_GetStartingAddress reads it back the same way.
-            SetValue(ref WriteSingleCoilResponse, BitConverter.GetBytes(address), WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH);
+            SetValue(ref WriteSingleCoilResponse, Modbus.GetBytes(address), WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH);
         }
         /**
          * @brief Sets Value field to WriteSingleCoilResponse message frame
@@ -602,12 +599,10 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteSingleCoilResponse_SetValue(byte value)
         {
-            // Only exactly 1 maps to 0xFF. Every other input, including 0xFF itself, maps to 0.
-            ushort value_ = (ushort)((value == 0x01) ? 0xFF : 0x00);
+            // Only exactly 1 maps to FF 00. Every other input, including 0xFF itself, maps to 00 00.
+            ushort value_ = (ushort)((value == 0x01) ? 0xFF00 : 0x00);
 
-            // Only the first of the two bytes is copied. On a little-endian host that is 0xFF or
-            // 0x00.
-            SetValue(ref WriteSingleCoilResponse, BitConverter.GetBytes(value_), WRITESINGLECOILRESPONSE_VALUE_SHIFT, WRITESINGLECOILRESPONSE_VALUE_LENGTH);
+            SetValue(ref WriteSingleCoilResponse, Modbus.GetBytes(value_), WRITESINGLECOILRESPONSE_VALUE_SHIFT, WRITESINGLECOILRESPONSE_VALUE_LENGTH);
         }
 
 
@@ -619,7 +614,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteSingleCoilResponse_GetStartingAddress()
         {
             byte[] row_data = GetValue(WriteSingleCoilResponse, WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
         /**
          * @brief Gets Value field of the WriteSingleCoilResponse message frame
@@ -694,7 +689,7 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteSingleRegisterResponse_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteSingleRegisterResponse, BitConverter.GetBytes(address), WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_LENGTH);
+            SetValue(ref WriteSingleRegisterResponse, Modbus.GetBytes(address), WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_LENGTH);
         }
         /**
          * @brief Sets Value field to WriteSingleRegisterResponse message frame
@@ -702,9 +697,9 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteSingleRegisterResponse_SetValue(ushort value)
         {
-            // The value is written in the host byte order BitConverter uses.
+            // The value is written high byte first, as Modbus.GetBytes does.
             // WriteSingleRegisterResponse_GetValue uses the same order.
-            SetValue(ref WriteSingleRegisterResponse, BitConverter.GetBytes(value), WRITESINGLEREGISTERRESPONSE_VALUE_SHIFT, WRITESINGLEREGISTERRESPONSE_VALUE_LENGTH);
+            SetValue(ref WriteSingleRegisterResponse, Modbus.GetBytes(value), WRITESINGLEREGISTERRESPONSE_VALUE_SHIFT, WRITESINGLEREGISTERRESPONSE_VALUE_LENGTH);
         }
 
 
@@ -716,7 +711,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteSingleRegisterResponse_GetStartingAddress()
         {
             byte[] row_data = GetValue(WriteSingleRegisterResponse, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
         /**
          * @brief Gets Value field of the WriteSingleRegisterResponse message frame
@@ -725,7 +720,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteSingleRegisterResponse_GetValue()
         {
             byte[] row_data = GetValue(WriteSingleRegisterResponse, WRITESINGLEREGISTERRESPONSE_VALUE_SHIFT, WRITESINGLEREGISTERRESPONSE_VALUE_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
 
         //Message creator
@@ -778,7 +773,7 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteMultipleCoilsResponse_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteMultipleCoilsResponse, BitConverter.GetBytes(address), WRITEMULTIPLECOILSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLECOILSRESPONSE_ADDRESS_LENGTH);
+            SetValue(ref WriteMultipleCoilsResponse, Modbus.GetBytes(address), WRITEMULTIPLECOILSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLECOILSRESPONSE_ADDRESS_LENGTH);
         }
         /**
          * @brief Sets Quantity field to WriteMultipleCoilsResponse message frame
@@ -786,8 +781,8 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteMultipleCoilsResponse_SetQuantity(ushort quantity)
         {
-            // The quantity is a 2-byte field written in host byte order. No range check is made.
-            SetValue(ref WriteMultipleCoilsResponse, BitConverter.GetBytes(quantity), WRITEMULTIPLECOILSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLECOILSRESPONSE_QUANTITY_LENGTH);
+            // The quantity is a 2-byte field written high byte first. No range check is made.
+            SetValue(ref WriteMultipleCoilsResponse, Modbus.GetBytes(quantity), WRITEMULTIPLECOILSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLECOILSRESPONSE_QUANTITY_LENGTH);
         }
 
 
@@ -799,7 +794,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteMultipleCoilsResponse_GetStartingAddress()
         {
             byte[] row_data = GetValue(WriteMultipleCoilsResponse, WRITEMULTIPLECOILSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLECOILSRESPONSE_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
         /**
          * @brief Gets Quantity field of the WriteMultipleCoilsResponse message frame
@@ -808,7 +803,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteMultipleCoilsResponse_GetQuantity()
         {
             byte[] row_data = GetValue(WriteMultipleCoilsResponse, WRITEMULTIPLECOILSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLECOILSRESPONSE_QUANTITY_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
 
         //Message creator
@@ -862,7 +857,7 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteMultipleRegistersResponse_SetStartingAddress(ushort address)
         {
-            SetValue(ref WriteMultipleRegistersResponse, BitConverter.GetBytes(address), WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_LENGTH);
+            SetValue(ref WriteMultipleRegistersResponse, Modbus.GetBytes(address), WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_LENGTH);
         }
         /**
          * @brief Sets Quantity field to WriteMultipleRegistersResponse message frame
@@ -870,8 +865,8 @@ namespace calmeDor.Communication.Messages
          */
         public void WriteMultipleRegistersResponse_SetQuantity(ushort quantity)
         {
-            // The quantity is written in host byte order, with no range check.
-            SetValue(ref WriteMultipleRegistersResponse, BitConverter.GetBytes(quantity), WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_LENGTH);
+            // The quantity is written high byte first, with no range check.
+            SetValue(ref WriteMultipleRegistersResponse, Modbus.GetBytes(quantity), WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_LENGTH);
 
         }
 
@@ -884,7 +879,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteMultipleRegistersResponse_GetStartingAddress()
         {
             byte[] row_data = GetValue(WriteMultipleRegistersResponse, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
         /**
          * @brief Gets Quantity field of the WriteMultipleRegistersResponse message frame
@@ -893,7 +888,7 @@ namespace calmeDor.Communication.Messages
         public ushort WriteMultipleRegistersResponse_GetQuantity()
         {
             byte[] row_data = GetValue(WriteMultipleRegistersResponse, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_LENGTH);
-            return BitConverter.ToUInt16(row_data, 0);
+            return Modbus.ToUInt16(row_data, 0);
         }
 
         //Message creator
@@ -955,11 +950,11 @@ namespace calmeDor.Communication.Messages
          */
         public void ReadWriteMultipleRegistersResponse_SetValues(ushort[] values)
         {
-            // Registers are written in host byte order, 2 bytes each.
+            // Registers are written high byte first, 2 bytes each.
             List<byte> bytes = new List<byte>();
             for (int i = 0; i < values.Length; ++i)
             {
-                byte[] temp = BitConverter.GetBytes(values[i]);
+                byte[] temp = Modbus.GetBytes(values[i]);
                 bytes.AddRange(temp);
             }
 
@@ -993,7 +988,7 @@ namespace calmeDor.Communication.Messages
             // throws.
             for (int i = 0; i < quantity * 2; i = i + 2)
             {
-                response[i / 2] = (BitConverter.ToUInt16(row_data, i));
+                response[i / 2] = (Modbus.ToUInt16(row_data, i));
             }
 
             return response;
@@ -1007,10 +1002,10 @@ namespace calmeDor.Communication.Messages
         */
         public byte[] ReadWriteMultipleRegistersResponse_Build(ushort TransactionID, byte ID, ushort[] values)
         {
-            // Each register takes 2 bytes. The byte casts wrap beyond 123 registers.
+            // Each register takes 2 bytes. The count byte wraps beyond 127 registers.
             byte byteCount = (byte)(values.Length * 2);
             // For example, 4 registers give 9 + 8 = 17 bytes, and the length field then holds 11.
-            byte ArrayLength = (byte)(9 + byteCount);
+            ushort ArrayLength = (ushort)(9 + byteCount);
             ReadWriteMultipleRegistersResponse = new byte[ArrayLength];
             ReadWriteMultipleRegistersResponse_SetModbusValues(TransactionID, ID);
             ReadWriteMultipleRegistersResponse_SetCount(byteCount);

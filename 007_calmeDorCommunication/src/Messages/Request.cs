@@ -188,7 +188,7 @@ namespace calmeDor.Communication.Messages
             _sub_function_code = 0;
             _function_code = Messages.Modbus.Modbus_GetFunctionCode(frame);
             if(_function_code==diagnostic)
-                _sub_function_code=BitConverter.ToUInt16(frame,8);
+                _sub_function_code=Modbus.ToUInt16(frame,8);
             switch(_function_code)
             {
                 case read_coils:
@@ -327,7 +327,7 @@ namespace calmeDor.Communication.Messages
 
         public void parseReturnQueryData(Byte[] frame)
         {
-            _data = BitConverter.ToUInt16(frame, 10);
+            _data = Modbus.ToUInt16(frame, 10);
         }
 
         public Byte[] buildMbapHeader(UInt16 length)
@@ -335,9 +335,9 @@ namespace calmeDor.Communication.Messages
             _length = length;
             _protocol=0;
             Byte[] buffer = new Byte[7];
-            Byte[] mbaph_tID = BitConverter.GetBytes(_transactionID);
-            Byte[] mbaph_length = BitConverter.GetBytes(_length);
-            Byte[] mbaph_protocol = BitConverter.GetBytes(_protocol);
+            Byte[] mbaph_tID = Modbus.GetBytes(_transactionID);
+            Byte[] mbaph_length = Modbus.GetBytes(_length);
+            Byte[] mbaph_protocol = Modbus.GetBytes(_protocol);
             buffer[0]=mbaph_tID[0];
             buffer[1] = mbaph_tID[1];
             buffer[2] = mbaph_protocol[0];

@@ -229,10 +229,9 @@ namespace calmeDor.Communication.Messages
         }
 
         /// <summary>
-        /// Writes the 7-byte header as transaction ID, protocol, length, then unit ID. BitConverter
-        /// uses the machine's byte order, so each 16-bit field comes out in that order and not in a
-        /// fixed one. It also sets _length and _protocol, so headerString shows whatever the last
-        /// built frame used.
+        /// Writes the 7-byte header as transaction ID, protocol, length, then unit ID, each 16-bit
+        /// field high byte first. It also sets _length and _protocol, so headerString shows
+        /// whatever the last built frame used.
         /// </summary>
         public byte[] buildMbapHeader(ushort length)
         {
@@ -245,10 +244,10 @@ namespace calmeDor.Communication.Messages
 
             byte[] temp16;
 
-            temp16 = BitConverter.GetBytes(_transactionID);
+            temp16 = Modbus.GetBytes(_transactionID);
 
-            byte[] temp1 = BitConverter.GetBytes(_length);
-            byte[] temp2 = BitConverter.GetBytes(_protocol);
+            byte[] temp1 = Modbus.GetBytes(_length);
+            byte[] temp2 = Modbus.GetBytes(_protocol);
 
             frame[0] = temp16[0];
             frame[1] = temp16[1];
@@ -329,9 +328,8 @@ namespace calmeDor.Communication.Messages
 
             for (int i = 0; i < _short_response.Length; i++)
             {
-                // Register bytes follow BitConverter's machine order, the same as the header
-                // fields.
-                temp16 = BitConverter.GetBytes(_short_response[i]);
+                // Register bytes go high byte first, the same as the header fields.
+                temp16 = Modbus.GetBytes(_short_response[i]);
                 frame.AddRange(temp16);
             }
 
@@ -352,7 +350,7 @@ namespace calmeDor.Communication.Messages
             frame.AddRange(buildMbapHeader(6));
             frame.Add(_function_code);
 
-            byte[] temp1 = BitConverter.GetBytes(_starting_address);
+            byte[] temp1 = Modbus.GetBytes(_starting_address);
             byte[] temp2 = new byte[2] { 0, 0 };
 
             // Only element 0 is read, so the array must be non-empty.
@@ -377,8 +375,8 @@ namespace calmeDor.Communication.Messages
             frame.AddRange(buildMbapHeader(6));
             frame.Add(_function_code);
 
-            byte[] temp1 = BitConverter.GetBytes(_starting_address);
-            byte[] temp2 = BitConverter.GetBytes(_short_response[0]);
+            byte[] temp1 = Modbus.GetBytes(_starting_address);
+            byte[] temp2 = Modbus.GetBytes(_short_response[0]);
 
             frame.AddRange(temp1);
             frame.AddRange(temp2);
@@ -426,13 +424,13 @@ namespace calmeDor.Communication.Messages
 
             _length = 6;
 
-            byte[] temp1 = BitConverter.GetBytes(_short_response[0]);
+            byte[] temp1 = Modbus.GetBytes(_short_response[0]);
             
 
             frame.AddRange(buildMbapHeader(_length));
             frame.Add(_function_code);
 
-            byte[] temp2 = BitConverter.GetBytes(_sub_function_code);
+            byte[] temp2 = Modbus.GetBytes(_sub_function_code);
             frame.AddRange(temp2);
             frame.AddRange(temp1);
 
@@ -454,10 +452,10 @@ namespace calmeDor.Communication.Messages
             frame.AddRange(buildMbapHeader(_length));
             frame.Add(_function_code);
 
-            byte[] temp1 = BitConverter.GetBytes(_status);
+            byte[] temp1 = Modbus.GetBytes(_status);
             frame.AddRange(temp1);
 
-            byte[] temp2 = BitConverter.GetBytes(_short_response[0]);
+            byte[] temp2 = Modbus.GetBytes(_short_response[0]);
             frame.AddRange(temp2);
 
             _frame = frame.ToArray();
@@ -473,8 +471,8 @@ namespace calmeDor.Communication.Messages
             List<byte> frame = new List<byte>();
 
 
-            byte[] temp1 = BitConverter.GetBytes(_starting_address);
-            byte[] temp2 = BitConverter.GetBytes(_quantity);
+            byte[] temp1 = Modbus.GetBytes(_starting_address);
+            byte[] temp2 = Modbus.GetBytes(_quantity);
 
             _length = 6;
 
@@ -494,8 +492,8 @@ namespace calmeDor.Communication.Messages
             List<byte> frame = new List<byte>();
 
 
-            byte[] temp1 = BitConverter.GetBytes(_starting_address);
-            byte[] temp2 = BitConverter.GetBytes(_quantity);
+            byte[] temp1 = Modbus.GetBytes(_starting_address);
+            byte[] temp2 = Modbus.GetBytes(_quantity);
 
             _length = 6;
 
