@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using calmeDor.Communication;
 using calmeDor.Communication.Messages;
@@ -23,23 +26,33 @@ public class ConnectionTests : IClassFixture<ExampleProgram>
     }
 
     // The links' threads loop for ever: end them so that the test run ends. They are aborted
-    // before the socket closes, while they sleep or wait in Receive.
+    // before the socket closes, while they sleep or wait in Receive; each is read once the one
+    // that starts it has ended.
     static void Stop(ConnectionCommunication cc)
     {
-        foreach (Thread thread in new[] { cc.CommunicatorThread, cc.SenderThreads[0], cc.ReceiverThreads[0] })
-        {
-            if (thread != null)
-            {
-                thread.Abort();
-                thread.Join();
-            }
-        }
+        Abort(cc.CommunicatorThread);
+        Abort(cc.SenderThreads[0]);
+        Abort(cc.ReceiverThreads[0]);
         cc.oSockets[0].Close();
+    }
+
+    static void Abort(Thread thread)
+    {
+        if (thread != null)
+        {
+            thread.Abort();
+            thread.Join();
+        }
     }
 
     static byte[] SendAndReceive(ConnectionCommunication cc, byte[] frame)
     {
         cc.Message_Send(0, frame);
+        return Receive(cc);
+    }
+
+    static byte[] Receive(ConnectionCommunication cc)
+    {
         byte[] reply = null;
         Stopwatch watch = Stopwatch.StartNew();
         while (!cc.Message_Receive(0, ref reply))
@@ -94,6 +107,35 @@ public class ConnectionTests : IClassFixture<ExampleProgram>
             Stop(cc);
             if (program != null)
                 program.Dispose();
+        }
+    }
+
+    [Fact]
+    public void ALinkTakesFramesThatArriveTogetherOneByOneAndReconnectsWhenTheDeviceCloses()
+    {
+        TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        ConnectionCommunication cc = Start(((IPEndPoint)device.LocalEndpoint).Port);
+        try
+        {
+            byte[] first = new MsgResponse().WriteSingleRegisterResponse_Build(1, 1, 5, 6);
+            byte[] second = new MsgResponse().WriteSingleRegisterResponse_Build(2, 1, 7, 8);
+            using (TcpClient link = device.AcceptTcpClient())
+                link.GetStream().Write(first.Concat(second).ToArray(), 0, first.Length + second.Length);
+            Assert.Equal(first, Receive(cc));
+            Assert.Equal(second, Receive(cc));
+
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!device.Pending())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "no new connection");
+                Thread.Sleep(50);
+            }
+        }
+        finally
+        {
+            Stop(cc);
+            device.Stop();
         }
     }
 }

@@ -100,8 +100,10 @@ namespace calmeDor.Communication
             {
                 if (ConnectionType == CONNECTION_SERVER)
                 {
-                    oSockets[i].Listen(MESSAGE_MAXSIZE);
-                    oSockets[i] = oSockets[i].Accept();
+                    Socket listener = oSockets[i];
+                    listener.Listen(MESSAGE_MAXSIZE);
+                    oSockets[i] = listener.Accept();
+                    listener.Close();
                 }
                 else
                     oSockets[i].Connect(oConnectionAddress[i], nConnectionPort[i]);
@@ -118,9 +120,13 @@ namespace calmeDor.Communication
                 {
                     if (SenderQueue[i].Count > 0)
                     {
-                        List<byte[]> localList = SenderQueue[i];
-                        byte[] Message = localList[0];
-                        SenderQueue[i].RemoveAt(0);
+                        byte[] Message;
+                        lock (SenderQueue[i])
+                        {
+                            List<byte[]> localList = SenderQueue[i];
+                            Message = localList[0];
+                            SenderQueue[i].RemoveAt(0);
+                        }
                         try
                         {
                             oSockets[i].Send(Message);
@@ -163,9 +169,11 @@ namespace calmeDor.Communication
                     // receiving header first because tcp doesnot force message boundaries
                     try
                     {
-                        bytesRec = oSockets[i].Receive(buf, bytesTotal, MESSAGE_MAXSIZE - bytesTotal, SocketFlags.None);
+                        bytesRec = oSockets[i].Receive(buf, bytesTotal, LengthNeed - bytesTotal, SocketFlags.None);
                         if (bytesRec <= 0)
                         {
+                            // The peer has closed the link.
+                            SocketError[i] = true;
                             bytesTotal = 0;
                             break;
                         }
@@ -199,7 +207,8 @@ namespace calmeDor.Communication
                     Array.Copy(buf, localBuf, bytesTotal);
                     while (bReceiverQueueLocked[i] == true)
                         Thread.Sleep(100);
-                    ReceiverQueue[i].Add(localBuf);
+                    lock (ReceiverQueue[i])
+                        ReceiverQueue[i].Add(localBuf);
                     Log(MESSAGE_RECEIVED, i, localBuf);
                 }
                 else
@@ -214,7 +223,8 @@ namespace calmeDor.Communication
          */
         public void Message_Send(int nInd, byte[]buffer)
         {
-            SenderQueue[nInd].Add(buffer);
+            lock (SenderQueue[nInd])
+                SenderQueue[nInd].Add(buffer);
         }
 
         /**
@@ -223,23 +233,26 @@ namespace calmeDor.Communication
  
         public bool Message_Receive(int nInd, ref byte[]buffer)
         {
-            bReceiverQueueLocked[nInd] = true;
-            List<byte[]> localReceiverQueue = ReceiverQueue[nInd];
-            if (localReceiverQueue.Count > 0)
+            lock (ReceiverQueue[nInd])
             {
-                if (localReceiverQueue[0] != null)
+                bReceiverQueueLocked[nInd] = true;
+                List<byte[]> localReceiverQueue = ReceiverQueue[nInd];
+                if (localReceiverQueue.Count > 0)
                 {
-                    buffer = new byte[localReceiverQueue[0].Length];
-                    localReceiverQueue[0].CopyTo(buffer, 0);
-                    ReceiverQueue[nInd].RemoveAt(0);
+                    if (localReceiverQueue[0] != null)
+                    {
+                        buffer = new byte[localReceiverQueue[0].Length];
+                        localReceiverQueue[0].CopyTo(buffer, 0);
+                        ReceiverQueue[nInd].RemoveAt(0);
+                        bReceiverQueueLocked[nInd] = false;
+                        return true;
+                    }
                     bReceiverQueueLocked[nInd] = false;
-                    return true;
+                    return false;
                 }
                 bReceiverQueueLocked[nInd] = false;
                 return false;
             }
-            bReceiverQueueLocked[nInd] = false;
-            return false;
         }
 
        

@@ -51,20 +51,24 @@ namespace calmeDor.Communication
                     Thread.Sleep(5000);
                     if (cc.SocketError[i])
                     {
-                        // The socket is closed before the threads are aborted. This closing also
-                        // ends any blocking call those threads may be making on it.
-                        cc.oSockets[i].Close();
+                        // The threads are aborted before the socket is closed; the abort also ends
+                        // a blocking call they may be making on it. Closing first left threads that
+                        // crashed Mono when the process ended.
                         // Thread.Abort raises ThreadAbortException in the sender thread.
                         cc.SenderThreads[i].Abort();
                         // The receiver thread may never have been created, so it is aborted only
                         // when it exists. It is not restarted here.
                         if (cc.ReceiverThreads[i] != null) cc.ReceiverThreads[i].Abort();
+                        cc.oSockets[i].Close();
 
                         // Create a new TCP/IP socket. 
                         IPEndPoint endPoint = new IPEndPoint(cc.oConnectionAddress[i], cc.nConnectionPort[i]);
-                        // The socket is created but not connected here. The address and port are
-                        // read again from the same index of cc.
+                        // The socket is created but not connected here; a server link binds it
+                        // again, as InitSockets does. The address and port are read again from the
+                        // same index of cc.
                         cc.oSockets[i] = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                        if (cc.ConnectionType == ConnectionCommunication.CONNECTION_SERVER)
+                            cc.oSockets[i].Bind(endPoint);
                         // The index is passed boxed through ParameterizedThreadStart, so runSender
                         // receives which connection slot it owns.
                         cc.SenderThreads[i] = new Thread(new ParameterizedThreadStart(cc.runSender));
