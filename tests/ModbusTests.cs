@@ -74,12 +74,14 @@ public class ModbusTests : IClassFixture<ExampleProgram>
             Assert.Equal(99 + 0x80, Modbus.Modbus_GetFunctionCode(reply));
             Assert.Equal((byte)EXCEPTION_CODE.ILLEGAL_FUNCTION, reply[Modbus.MODBUS_LENGTH]);
 
-            // The PLC has 1000 registers: a read past them is refused, and the link goes on.
+            // The PLC has 1000 registers: a read past them is refused, and the link and the
+            // PLC's scans go on.
             reply = SlaveProcess.Exchange(client, new MsgRequest().ReadHoldingRegistersRequest_Build(4, 1, 2000, 1));
             Assert.Equal(Request.read_holding_registers + 0x80, Modbus.Modbus_GetFunctionCode(reply));
             Assert.Equal((byte)EXCEPTION_CODE.ILLEGAL_DATA_VALUE, reply[Modbus.MODBUS_LENGTH]);
             Assert.Equal(new ushort[] { 7 }, ReadRegisters(client, Request.read_holding_registers, 10, 1));
         }
+        AssertServesLogic(_program, 9);
     }
 
     // A frame of the given function code whose data is the given words; MsgRequest builds no

@@ -114,15 +114,15 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					b = plc.readCoils(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readCoils(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readCoils(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readCoils(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -152,15 +152,15 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					b = plc.readDiscreteInputs(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readDiscreteInputs(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readDiscreteInputs(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readDiscreteInputs(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -192,15 +192,15 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					b = plc.readHoldingRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readHoldingRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readHoldingRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readHoldingRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -232,15 +232,15 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					b = plc.readInputRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readInputRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readInputRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readInputRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -261,8 +261,8 @@ namespace PLCBase
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readExceptionStatusCoils(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readExceptionStatusCoils(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -283,8 +283,8 @@ namespace PLCBase
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readDiagnosticRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readDiagnosticRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -306,8 +306,8 @@ namespace PLCBase
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readCounter(address);
-					plc.unlock_mem();
+					try { b = plc.readCounter(address); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
@@ -340,16 +340,16 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					b = plc.readGeneralRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readGeneralRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					b = plc.readGeneralRegisters(start_address, end_address);
-					plc.unlock_mem();
+					try { b = plc.readGeneralRegisters(start_address, end_address); }
+					finally { plc.unlock_mem(); }
 					break;
 				}
 			}
@@ -372,16 +372,16 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					plc.writeCoils(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeCoils(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					plc.writeCoils(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeCoils(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
@@ -403,16 +403,16 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					plc.writeHoldingRegisters(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeHoldingRegisters(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					plc.writeHoldingRegisters(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeHoldingRegisters(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
@@ -434,8 +434,8 @@ namespace PLCBase
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					plc.writeDiagnosticRegisters(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeDiagnosticRegisters(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
@@ -455,8 +455,8 @@ namespace PLCBase
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					plc.writeCounter(address, value);
-					plc.unlock_mem();
+					try { plc.writeCounter(address, value); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
@@ -476,8 +476,8 @@ namespace PLCBase
 				if (_stat_plc_count > 0)
 				{
 					plc.lock_mem();
-					plc.writeGeneralRegisters(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeGeneralRegisters(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
@@ -485,8 +485,8 @@ namespace PLCBase
 				if (plc.getName() == plc_name)
 				{
 					plc.lock_mem();
-					plc.writeGeneralRegisters(start_address, values);
-					plc.unlock_mem();
+					try { plc.writeGeneralRegisters(start_address, values); }
+					finally { plc.unlock_mem(); }
 					found = true;
 					break;
 				}
