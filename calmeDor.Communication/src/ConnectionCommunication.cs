@@ -66,12 +66,7 @@ namespace calmeDor.Communication
              for (int i=0 ; i<nActiveConnections ; i++)
              {
                  if (ConnectionType == CONNECTION_SERVER)
-                 {
-                     byte[] remoteIp = {0, 0, 0, 0};
-                     remoteIp[0]=127;
-                     remoteIp[3]=1;
-                     oConnectionAddress[i] = new IPAddress(remoteIp);
-                 }
+                     oConnectionAddress[i] = IPAddress.Loopback;
                  IPEndPoint oIPE = new IPEndPoint(oConnectionAddress[i], nConnectionPort[i]);
 
                  oSockets[i] = new Socket(oIPE.AddressFamily, SocketType.Stream, ProtocolType.Tcp);

@@ -19,9 +19,9 @@ namespace calmeDor.Communication
 {
     public class ModbusSlaveComm
     {
-        public const int _num_exception_status_coils = 8;
-        public const int _num_diagnostic_register_bits = 16;
-        public const int _num_counters = 9;
+        public const int _num_exception_status_coils = DataStore.num_exception_status_coils;
+        public const int _num_diagnostic_register_bits = DataStore.num_diagnostic_register_bits;
+        public const int _num_counters = DataStore.num_counters;
 
         //----------------------------------------------------------
         // Local variables

@@ -353,7 +353,7 @@ namespace calmeDor.Communication.Messages
             // The count and the frame size follow the packed bytes, eight values a byte. For
             // example, 10 values give count 2 and a 15-byte frame.
             byte count = (byte)((values.Length + 7) / 8);
-            ushort messLength = (ushort)(13 + count);
+            ushort messLength = (ushort)(WRITEMULTIPLECOILSREQUEST_LENGTH + count);
             WriteMultipleCoilsRequest = new byte[messLength];
             
             WriteMultipleCoilsRequest_SetModbusValues(TransactionID, ID);

@@ -227,9 +227,9 @@ namespace calmeDor.Communication.Messages
         {
             // The count is a byte, which allows up to 2040 coils.
             byte byteCount = (byte)((values.Length + 7) / 8);
-            // The 9 is the 8 header bytes plus the count byte. For example, 10 coils give 9 + 2 =
-            // 11 bytes, and the length field then holds 5.
-            ushort ArrayLength = (ushort)(9 + byteCount);
+            // The fixed part is the 8 header bytes plus the count byte. For example, 10 coils give
+            // 9 + 2 = 11 bytes, and the length field then holds 5.
+            ushort ArrayLength = (ushort)(READCOILSRESPONSE_LENGTH + byteCount);
             // Allocation must come first. SetModbusValues reads this array's length, and the later
             // setters copy into it.
             ReadCoilsResponse = new byte[ArrayLength];
@@ -341,7 +341,7 @@ namespace calmeDor.Communication.Messages
             // The count is a byte, which limits a reply to 2040 inputs.
             byte byteCount = (byte)((values.Length + 7) / 8);
             // For example, 17 inputs give 9 + 3 = 12 bytes, and the length field then holds 6.
-            ushort ArrayLength = (ushort)(9 + byteCount);
+            ushort ArrayLength = (ushort)(READDISCRETEINPUTSRESPONSE_LENGTH + byteCount);
             ReadDiscreteInputsResponse = new byte[ArrayLength];
             ReadDiscreteInputsResponse_SetModbusValues(TransactionID, ID);
             ReadDiscreteInputsResponse_SetCount(byteCount);
@@ -448,7 +448,7 @@ namespace calmeDor.Communication.Messages
             // registers.
             byte byteCount = (byte)(values.Length * 2);
             // For example, 3 registers give 9 + 6 = 15 bytes, and the length field then holds 9.
-            ushort ArrayLength = (ushort)(9 + byteCount);
+            ushort ArrayLength = (ushort)(READHOLDINGREGISTERSRESPONSE_LENGTH + byteCount);
             ReadHoldingRegistersResponse = new byte[ArrayLength];
             ReadHoldingRegistersResponse_SetModbusValues(TransactionID, ID);
             ReadHoldingRegistersResponse_SetCount(byteCount);
@@ -551,7 +551,7 @@ namespace calmeDor.Communication.Messages
             // Each register takes 2 bytes. The count is a byte, which allows at most 127
             // registers.
             byte byteCount = (byte)(values.Length * 2);
-            ushort ArrayLength = (ushort)(9 + byteCount);
+            ushort ArrayLength = (ushort)(READINPUTREGISTERSRESPONSE_LENGTH + byteCount);
             ReadInputRegistersResponse = new byte[ArrayLength];
             ReadInputRegistersResponse_SetModbusValues(TransactionID, ID);
             ReadInputRegistersResponse_SetCount(byteCount);
@@ -1005,7 +1005,7 @@ namespace calmeDor.Communication.Messages
             // Each register takes 2 bytes. The count byte wraps beyond 127 registers.
             byte byteCount = (byte)(values.Length * 2);
             // For example, 4 registers give 9 + 8 = 17 bytes, and the length field then holds 11.
-            ushort ArrayLength = (ushort)(9 + byteCount);
+            ushort ArrayLength = (ushort)(READWRITEMULTIPLEREGISTERSRESPONSE_LENGTH + byteCount);
             ReadWriteMultipleRegistersResponse = new byte[ArrayLength];
             ReadWriteMultipleRegistersResponse_SetModbusValues(TransactionID, ID);
             ReadWriteMultipleRegistersResponse_SetCount(byteCount);

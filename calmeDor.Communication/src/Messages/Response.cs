@@ -165,9 +165,9 @@ namespace calmeDor.Communication.Messages
                 case FunctionCodes.READ_INPUT_REGISTERS:
                     frame = mr.ReadInputRegistersResponse_Build(_transactionID, _id, _short_response);
                     break;
-                // Codes 30 and 31 have no named constant here. They reuse the generic
-                // register-read and write-echo layouts.
-                case 30:
+                // The general register codes (30 and 31) reuse the generic register-read and
+                // write-echo layouts.
+                case Request.read_general_registers:
                     frame = buildReadShortFrame();
                     break;
                 case FunctionCodes.WRITE_SINGLE_COIL:
@@ -213,7 +213,7 @@ namespace calmeDor.Communication.Messages
                 case FunctionCodes.WRITE_MULTIPLE_REGISTERS:
                     frame = mr.WriteMultipleRegistersResponse_Build(_transactionID, _id, _starting_address, _quantity);
                     break;
-                case 31: 
+                case Request.write_general_registers:
                     frame = buildWriteMultipleFrame();
                     break;
                 case FunctionCodes.READ_WRITE_MULTIPLE_REGISTERS:
