@@ -44,8 +44,7 @@ namespace PLCCodeRunner
 			_compiled = provider.CompileAssemblyFromSource( compilerParams, new string[]{ code } );
 			if ( _compiled.Errors.HasErrors )
 			{
-				string text = "";
-				text = _compiled.Errors.Count.ToString() + " Errors:";
+				string text = _compiled.Errors.Count.ToString() + " Errors:";
 				for( int i = 0; i < _compiled.Errors.Count; i++ )
 				{
 					text += "\r\nLine: " + _compiled.Errors[ i].Line.ToString() + " - " + 
@@ -72,7 +71,7 @@ namespace PLCCodeRunner
 			try
 			{
 			    // An exception here is logged, and initialize fails.
-			    object obj = _dyn_func.GetType().InvokeMember("initialize", BindingFlags.InvokeMethod, null, _dyn_func, args );
+			    _dyn_func.GetType().InvokeMember("initialize", BindingFlags.InvokeMethod, null, _dyn_func, args );
 			}
 			catch (System.Exception exp)
 			{
@@ -98,7 +97,7 @@ namespace PLCCodeRunner
 			{
 				// An exception here is logged and swallowed, so one failing step does not stop
 				// later steps.
-				object obj = _dyn_func.GetType().InvokeMember("execStep", BindingFlags.InvokeMethod, null, _dyn_func, args );
+				_dyn_func.GetType().InvokeMember("execStep", BindingFlags.InvokeMethod, null, _dyn_func, args );
 			}
 			catch (System.Exception exp)
 			{

@@ -22,7 +22,7 @@ namespace PLCCodeRunner
 			// the array it touches.
 			_plc_mem	= new DataStore( 1000, 1000, 1000, 1000, 1000 );
 
-			string log_file_name = "./" + "PLC_" + name + ".log";
+			string log_file_name = "./PLC_" + name + ".log";
 
 			// The log name comes from the controller name, so two runners with the same name share
 			// one log file.
@@ -173,7 +173,7 @@ namespace PLCCodeRunner
 		{
 			checkRange( start_address, (long)end_address - start_address + 1, _plc_mem.diagnostic_register.Length );
 			int num = end_address - start_address + 1;
-			byte[] diag_regs = new byte[ end_address - start_address + 1 ];
+			byte[] diag_regs = new byte[ num ];
 			for( int i = 0; i < num; i++ )
 				diag_regs[i] = _plc_mem.diagnostic_register[ i + start_address ];
             return diag_regs;
@@ -185,8 +185,7 @@ namespace PLCCodeRunner
 		/// </summary>
 		public ushort	readCounter( int address )
 		{
-			ushort ret = _plc_mem.counter[ address ];
-			return ret;
+			return _plc_mem.counter[ address ];
 		}
 
 		public double[]	readGeneralRegisters( int start_address, int end_address )

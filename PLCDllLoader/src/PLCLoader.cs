@@ -224,9 +224,7 @@ namespace PLCDllLoader
         /// </summary>
         public ushort readCounter(int address)
         {
-            ushort res = _plc_mem.counter[address];
-
-            return res;
+            return _plc_mem.counter[address];
         }
 
         public double[] readGeneralRegisters(int start_address, int end_address)

@@ -17,10 +17,9 @@ namespace PLCGeneric
             // Every table is created with 1000 entries, so valid addresses on each table run from
             // 0 to 999.
             _plc_mem = new PLCBase.DataStore(1000, 1000, 1000, 1000, 1000);
-            String log_name = "./PLC.log";
             // The log path is fixed and relative to the working directory, so every instance opens
             // the same file whatever its name.
-            PLCBase.MessageLogger.instance.initialize(log_name);
+            PLCBase.MessageLogger.instance.initialize("./PLC.log");
         }
         public bool initialize(String file_name){
             
@@ -148,9 +147,7 @@ namespace PLCGeneric
         /// Only one counter is read or written at a time; an address outside the table throws.
         /// </summary>
         public ushort readCounter(int address){
-            ushort rv = _plc_mem.counter[address];
-
-            return rv;
+            return _plc_mem.counter[address];
         }
         /// <summary>
         /// General registers hold doubles, unlike the ushort register tables.

@@ -20,8 +20,7 @@ namespace PLCNativeLibLoader
 			this._name = name;
 			this._plc_mem = new DataStore(1000, 1000, 1000, 1000, 1000);
 
-			string log_file = "./PLC.log";
-			MessageLogger.instance.initialize(log_file);
+			MessageLogger.instance.initialize("./PLC.log");
 		}
 
 		public bool initialize(string file_name)
@@ -42,16 +41,10 @@ namespace PLCNativeLibLoader
 
 			// On failure the library stays loaded and the handle is kept, so destroy still calls
 			// cleanup.
-			bool result = NativeLibWrapper.initialize(
+			return NativeLibWrapper.initialize(
 				this._h_module, this._plc_mem.discrete_input, this._plc_mem.coil,
 				this._plc_mem.input_register, this._plc_mem.holding_register,
 				this._plc_mem.general_register);
-			if (false == result)
-			{
-				return false;
-			}
-
-			return true;
 		}
 
 		public void destroy()
@@ -103,13 +96,11 @@ namespace PLCNativeLibLoader
 		public void lock_mem()
 		{
 			System.Threading.Monitor.Enter(_plc_mem);
-			return;
 		}
 
 		public void unlock_mem()
 		{
 			System.Threading.Monitor.Exit(_plc_mem);
-			return;
 		}
 
 		public byte[] readCoils(int start_address, int end_address)
@@ -182,8 +173,7 @@ namespace PLCNativeLibLoader
 
 		public ushort readCounter(int address)
 		{
-			var fetched = this._plc_mem.counter[address];
-			return fetched;
+			return this._plc_mem.counter[address];
 		}
 
 		public double[] readGeneralRegisters(int start_address, int end_address)

@@ -51,9 +51,8 @@ namespace PLCNetDllLoader
             // Each area is sized 1000 entries by the five arguments to DataStore.
             this._plc_mem = new PLCBase.DataStore(1000, 1000, 1000, 1000, 1000);
 
-            string asse_info_file = "./PLC.log";
             // Every instance opens the same shared log file relative to the working directory.
-            PLCBase.MessageLogger.instance.initialize(asse_info_file);
+            PLCBase.MessageLogger.instance.initialize("./PLC.log");
         }
 
         /// <summary>
@@ -99,12 +98,11 @@ namespace PLCNetDllLoader
                     _plc_mem.holding_register,
                     _plc_mem.general_register
                 };
-                Object res;
                 // The five areas go in this fixed order (discrete inputs, coils, input registers,
                 // holding registers, general registers), so the loaded initialize method must take
                 // its parameters in the same order; a mismatch throws and makes this method return
                 // false.
-                res = _m_initialize.Invoke(_inst, obj);
+                _m_initialize.Invoke(_inst, obj);
             }
             catch (Exception)
             {
@@ -141,7 +139,7 @@ namespace PLCNetDllLoader
             // never succeeded, is logged, and the next scan runs as usual.
             try
             {
-                Object res = _m_exec_step.Invoke(_inst, obj);
+                _m_exec_step.Invoke(_inst, obj);
             }
             catch (Exception exp)
             {
@@ -294,10 +292,7 @@ namespace PLCNetDllLoader
         /// <returns>PLC에 기록되어 있는 Comm.Fail Count</returns>
         public ushort readCounter(int address)
         {
-            // Only the low 16 bits of the stored counter are returned by this cast.
-            ushort ret = (ushort)this._plc_mem.counter[address];
-
-            return ret;
+            return this._plc_mem.counter[address];
         }
         public double[] readGeneralRegisters(int start_address, int end_address)
         {
