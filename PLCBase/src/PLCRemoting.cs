@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting;
 
 public class PLCRemoting : MarshalByRefObject, IPLCRemoting
 {

@@ -1,4 +1,3 @@
-using System;
 using PLCBase;
 using System.CodeDom.Compiler;
 using System.Reflection;

@@ -1,7 +1,5 @@
-using calmeDor.Communication.Messages;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Remoting.Contexts;
 using System.Threading;
 
 namespace calmeDor.Communication

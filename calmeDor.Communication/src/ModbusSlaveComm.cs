@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Net.Sockets;
@@ -8,11 +7,9 @@ using System.Net;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting;
-using System.Runtime.Serialization.Formatters;
 using System.IO;
 
 using calmeDor.Communication.Messages;
-using calmeDor.Communication;
 using PLCBase;
 
 namespace calmeDor.Communication
