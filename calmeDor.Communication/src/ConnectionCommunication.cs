@@ -118,8 +118,7 @@ namespace calmeDor.Communication
                         byte[] Message;
                         lock (SenderQueue[i])
                         {
-                            List<byte[]> localList = SenderQueue[i];
-                            Message = localList[0];
+                            Message = SenderQueue[i][0];
                             SenderQueue[i].RemoveAt(0);
                         }
                         try
@@ -175,7 +174,7 @@ namespace calmeDor.Communication
                         bytesTotal += bytesRec;
                         if ( (bytesTotal >= headerLen) && (!bLengthFound) )
                         {
-                            LengthNeed = headerLen + Messages.Modbus.ToUInt16(buf, (int)nLengthShift);
+                            LengthNeed = headerLen + Messages.Modbus.ToUInt16(buf, nLengthShift);
                             bLengthFound = true;
                             if (LengthNeed > MESSAGE_MAXSIZE)
                             {

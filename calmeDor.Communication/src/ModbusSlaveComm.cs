@@ -272,25 +272,16 @@ namespace calmeDor.Communication
         * 初めの6バイトを取出して、残数の13,14バイトから取得した
         * 数値分読み出し続ける。
         ***********************************************/
-        private byte[] readFrame(NetworkStream _network_stream)
+        private byte[] readFrame(NetworkStream network_stream)
         {
             byte[] temp = new byte[1024];
             int total_len = 0;
 
             // --- Read Modbus Header (first 6 bytes) ---
-            while (total_len < 6)
+            while (total_len < Modbus.MODBUS_LENGTH_OFFSET)
             {
-                byte[] _rcvbuf = new byte[8];
-                int length = 0;
-                
-                try
-                {
-                    length += _network_stream.Read(_rcvbuf, length, 6 - total_len);
-                }
-                catch (Exception e)
-                {
-                    throw e;
-                }
+                byte[] rcvbuf = new byte[8];
+                int length = network_stream.Read(rcvbuf, 0, Modbus.MODBUS_LENGTH_OFFSET - total_len);
 
                 if (length == 0)
                 {
@@ -299,14 +290,14 @@ namespace calmeDor.Communication
 
                 for (int i = 0; i < length; i++)
                 {
-                    temp[total_len + i] = _rcvbuf[i];
+                    temp[total_len + i] = rcvbuf[i];
                 }
 
                 total_len += length;
             }
 
             // 残り長さ
-            ushort len = Modbus.ToUInt16(temp, 4);
+            ushort len = Modbus.ToUInt16(temp, Modbus.MODBUS_FRAMELENGTH_SHIFT);
             if (len > temp.Length - total_len)
             {
                 throw new IOException("Frame length exceeds buffer size");
@@ -316,17 +307,8 @@ namespace calmeDor.Communication
             int remained = 0;
             while (remained < len)
             {
-                byte[] _rcvbuf2 = new byte[len];
-                int length = 0;
-                
-                try
-                {
-                    length += _network_stream.Read(_rcvbuf2, length, len - remained);
-                }
-                catch (Exception e)
-                {
-                    throw e;
-                }
+                byte[] rcvbuf2 = new byte[len];
+                int length = network_stream.Read(rcvbuf2, 0, len - remained);
 
                 if (length == 0)
                 {
@@ -335,7 +317,7 @@ namespace calmeDor.Communication
 
                 for (int i = 0; i < length; i++)
                 {
-                    temp[total_len + i] = _rcvbuf2[i];
+                    temp[total_len + i] = rcvbuf2[i];
                 }
 
                 total_len += length;
@@ -1045,7 +1027,7 @@ namespace calmeDor.Communication
                         d = new double[r.short_value.Length];
                         for (int i = 0; i < r.short_value.Length; ++i)
                         {
-                            d[i] = (double)r.short_value[i];
+                            d[i] = r.short_value[i];
                         }
 
                         // リモートオブジェクトへの書き込み
