@@ -335,7 +335,6 @@ namespace calmeDor.Communication.Messages
         public byte[] WriteMultipleCoilsRequest_GetValues(int quantity)
         {
             byte[] byteValues = GetValuesArray(WriteMultipleCoilsRequest, WRITEMULTIPLECOILSREQUEST_VALUE_SHIFT);
-            byte count = WriteMultipleCoilsRequest_GetCount();
             byte[] values = new byte[quantity];
             for (int i = 0; i < quantity; i++)
             {
@@ -419,8 +418,7 @@ namespace calmeDor.Communication.Messages
                 hexBytes.AddRange(byteValues);
             }
 
-            byte[] test = hexBytes.ToArray();
-            SetValuesArray(ref WriteMultipleRegistersRequest, test, WRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
+            SetValuesArray(ref WriteMultipleRegistersRequest, hexBytes.ToArray(), WRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
         }
 
         public ushort[] WriteMultipleRegistersRequest_GetValues(int quantity)
@@ -532,10 +530,9 @@ namespace calmeDor.Communication.Messages
                 hexBytes.AddRange(byteValues);
             }
 
-            byte[] test = hexBytes.ToArray();
             // The values start at offset 17, after the read address, read quantity, write address,
             // write quantity and count.
-            SetValuesArray(ref ReadWriteMultipleRegistersRequest, test, READWRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
+            SetValuesArray(ref ReadWriteMultipleRegistersRequest, hexBytes.ToArray(), READWRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
         }
 
         public ushort[] ReadWriteMultipleRegistersRequest_GetValues(int quantity)

@@ -188,8 +188,8 @@ namespace calmeDor.Communication.Messages
          */
         public byte ReadCoilsResponse_GetCount()
         {
-            byte[] row_data = GetValue(ReadCoilsResponse, READCOILSRESPONSE_COUNT_SHIFT, READCOILSRESPONSE_COUNT_LENGTH);
-            return row_data[0];
+            byte[] raw_data = GetValue(ReadCoilsResponse, READCOILSRESPONSE_COUNT_SHIFT, READCOILSRESPONSE_COUNT_LENGTH);
+            return raw_data[0];
         }
         /**
          * @brief Gets Values field of the ReadCoilsResponse message frame
@@ -200,17 +200,16 @@ namespace calmeDor.Communication.Messages
         {
             // This copies everything from the values offset to the end of the frame. The result is
             // the packed coil bytes, not yet unpacked.
-            byte[] row_data = GetValuesArray(ReadCoilsResponse, READCOILSRESPONSE_VALUES_SHIFT);
-            int count = ReadCoilsResponse_GetCount();
+            byte[] raw_data = GetValuesArray(ReadCoilsResponse, READCOILSRESPONSE_VALUES_SHIFT);
 
             // The quantity comes from the caller. It must not exceed 8 times the number of packed
-            // bytes, or row_data[i / 8] indexes past the end and throws.
+            // bytes, or raw_data[i / 8] indexes past the end and throws.
             byte[] coils = new byte[quantity];
             for (int i = 0; i < quantity; ++i)
             {
                 // This unpacks bit i%8 of byte i/8 back to 0 or 1. It is the inverse of the
                 // packing in ReadCoilsResponse_SetValues.
-                coils[i] = (byte)((row_data[i / 8] & (1 << i % 8)) >> i % 8);
+                coils[i] = (byte)((raw_data[i / 8] & (1 << i % 8)) >> i % 8);
             }
 
             return coils;
@@ -304,8 +303,8 @@ namespace calmeDor.Communication.Messages
          */
         public byte ReadDiscreteInputsResponse_GetCount()
         {
-            byte[] row_data = GetValue(ReadDiscreteInputsResponse, READDISCRETEINPUTSRESPONSE_COUNT_SHIFT, READDISCRETEINPUTSRESPONSE_COUNT_LENGTH);
-            return row_data[0];
+            byte[] raw_data = GetValue(ReadDiscreteInputsResponse, READDISCRETEINPUTSRESPONSE_COUNT_SHIFT, READDISCRETEINPUTSRESPONSE_COUNT_LENGTH);
+            return raw_data[0];
         }
         /**
          * @brief Gets Values field of the ReadDiscreteInputsResponse message frame
@@ -314,16 +313,15 @@ namespace calmeDor.Communication.Messages
          */
         public byte[] ReadDiscreteInputsResponse_GetValues(int quantity)
         {
-            byte[] row_data = GetValuesArray(ReadDiscreteInputsResponse, READDISCRETEINPUTSRESPONSE_VALUES_SHIFT);
-            int count = ReadDiscreteInputsResponse_GetCount();
+            byte[] raw_data = GetValuesArray(ReadDiscreteInputsResponse, READDISCRETEINPUTSRESPONSE_VALUES_SHIFT);
 
             // The quantity must not exceed 8 times the packed byte count, or the index in the loop
-            // below runs past row_data and throws.
+            // below runs past raw_data and throws.
             byte[] response = new byte[quantity];
             for (int i = 0; i < quantity; ++i)
             {
                 // This unpacks bit i%8 of byte i/8 to 0 or 1.
-                response[i] = (byte)((row_data[i / 8] & (1 << i % 8)) >> i % 8);
+                response[i] = (byte)((raw_data[i / 8] & (1 << i % 8)) >> i % 8);
             }
 
             return response;
@@ -411,8 +409,8 @@ namespace calmeDor.Communication.Messages
          */
         public byte ReadHoldingRegistersResponse_GetCount()
         {
-            byte[] row_data = GetValue(ReadHoldingRegistersResponse, READHOLDINGREGISTERSRESPONSE_COUNT_SHIFT, READHOLDINGREGISTERSRESPONSE_COUNT_LENGTH);
-            return row_data[0];
+            byte[] raw_data = GetValue(ReadHoldingRegistersResponse, READHOLDINGREGISTERSRESPONSE_COUNT_SHIFT, READHOLDINGREGISTERSRESPONSE_COUNT_LENGTH);
+            return raw_data[0];
         }
         /**
          * @brief Gets Values field of the ReadHoldingRegistersResponse message frame
@@ -422,14 +420,14 @@ namespace calmeDor.Communication.Messages
         public ushort[] ReadHoldingRegistersResponse_GetValues(int quantity)
         {
             // This takes all bytes from the values offset to the end of the frame.
-            byte[] row_data = GetValuesArray(ReadHoldingRegistersResponse, READHOLDINGREGISTERSRESPONSE_VALUES_SHIFT);
+            byte[] raw_data = GetValuesArray(ReadHoldingRegistersResponse, READHOLDINGREGISTERSRESPONSE_VALUES_SHIFT);
 
             ushort[] response = new ushort[quantity];
-            // quantity * 2 must not exceed row_data.Length, or ToUInt16 throws once it reaches the
+            // quantity * 2 must not exceed raw_data.Length, or ToUInt16 throws once it reaches the
             // last byte.
             for (int i = 0; i < quantity * 2; i = i + 2)
             {
-                response[i / 2] = (Modbus.ToUInt16(row_data, i));
+                response[i / 2] = Modbus.ToUInt16(raw_data, i);
             }
 
             return response;
@@ -516,8 +514,8 @@ namespace calmeDor.Communication.Messages
          */
         public byte ReadInputRegistersResponse_GetCount()
         {
-            byte[] row_data = GetValue(ReadInputRegistersResponse, READINPUTREGISTERSRESPONSE_COUNT_SHIFT, READINPUTREGISTERSRESPONSE_COUNT_LENGTH);
-            return row_data[0];
+            byte[] raw_data = GetValue(ReadInputRegistersResponse, READINPUTREGISTERSRESPONSE_COUNT_SHIFT, READINPUTREGISTERSRESPONSE_COUNT_LENGTH);
+            return raw_data[0];
         }
         /**
          * @brief Gets Values field of the ReadInputRegistersResponse message frame
@@ -526,14 +524,14 @@ namespace calmeDor.Communication.Messages
          */
         public ushort[] ReadInputRegistersResponse_GetValues(int quantity)
         {
-            byte[] row_data = GetValuesArray(ReadInputRegistersResponse, READINPUTREGISTERSRESPONSE_VALUES_SHIFT);
+            byte[] raw_data = GetValuesArray(ReadInputRegistersResponse, READINPUTREGISTERSRESPONSE_VALUES_SHIFT);
 
             ushort[] response = new ushort[quantity];
             // quantity * 2 must not exceed the number of bytes after the count byte, or ToUInt16
             // throws.
             for (int i = 0; i < quantity * 2; i = i + 2)
             {
-                response[i / 2] = (Modbus.ToUInt16(row_data, i));
+                response[i / 2] = Modbus.ToUInt16(raw_data, i);
             }
 
             return response;
@@ -613,8 +611,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteSingleCoilResponse_GetStartingAddress()
         {
-            byte[] row_data = GetValue(WriteSingleCoilResponse, WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteSingleCoilResponse, WRITESINGLECOILRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLECOILRESPONSE_STARTINGADDRESS_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
         /**
          * @brief Gets Value field of the WriteSingleCoilResponse message frame
@@ -623,16 +621,16 @@ namespace calmeDor.Communication.Messages
         public byte WriteSingleCoilResponse_GetValue()
         {
             byte value;
-            byte[] row_data = GetValue(WriteSingleCoilResponse, WRITESINGLECOILRESPONSE_VALUE_SHIFT, WRITESINGLECOILRESPONSE_VALUE_LENGTH);
+            byte[] raw_data = GetValue(WriteSingleCoilResponse, WRITESINGLECOILRESPONSE_VALUE_SHIFT, WRITESINGLECOILRESPONSE_VALUE_LENGTH);
             // This is the inverse of WriteSingleCoilResponse_SetValue: 0xFF gives 1, and anything
             // else gives 0.
-            if (row_data[0] == WRITESINGLECOILRESPONSE_VALUE_TRUE)
+            if (raw_data[0] == WRITESINGLECOILRESPONSE_VALUE_TRUE)
             {
-                value = (byte)0x01;
+                value = 0x01;
             }
             else
             {
-                value = (byte)0x00;
+                value = 0x00;
             }
 
             return value;
@@ -710,8 +708,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteSingleRegisterResponse_GetStartingAddress()
         {
-            byte[] row_data = GetValue(WriteSingleRegisterResponse, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteSingleRegisterResponse, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_SHIFT, WRITESINGLEREGISTERRESPONSE_STARTINGADDRESS_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
         /**
          * @brief Gets Value field of the WriteSingleRegisterResponse message frame
@@ -719,8 +717,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteSingleRegisterResponse_GetValue()
         {
-            byte[] row_data = GetValue(WriteSingleRegisterResponse, WRITESINGLEREGISTERRESPONSE_VALUE_SHIFT, WRITESINGLEREGISTERRESPONSE_VALUE_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteSingleRegisterResponse, WRITESINGLEREGISTERRESPONSE_VALUE_SHIFT, WRITESINGLEREGISTERRESPONSE_VALUE_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
 
         //Message creator
@@ -793,8 +791,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteMultipleCoilsResponse_GetStartingAddress()
         {
-            byte[] row_data = GetValue(WriteMultipleCoilsResponse, WRITEMULTIPLECOILSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLECOILSRESPONSE_ADDRESS_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteMultipleCoilsResponse, WRITEMULTIPLECOILSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLECOILSRESPONSE_ADDRESS_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
         /**
          * @brief Gets Quantity field of the WriteMultipleCoilsResponse message frame
@@ -802,8 +800,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteMultipleCoilsResponse_GetQuantity()
         {
-            byte[] row_data = GetValue(WriteMultipleCoilsResponse, WRITEMULTIPLECOILSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLECOILSRESPONSE_QUANTITY_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteMultipleCoilsResponse, WRITEMULTIPLECOILSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLECOILSRESPONSE_QUANTITY_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
 
         //Message creator
@@ -878,8 +876,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteMultipleRegistersResponse_GetStartingAddress()
         {
-            byte[] row_data = GetValue(WriteMultipleRegistersResponse, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteMultipleRegistersResponse, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_ADDRESS_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
         /**
          * @brief Gets Quantity field of the WriteMultipleRegistersResponse message frame
@@ -887,8 +885,8 @@ namespace calmeDor.Communication.Messages
          */
         public ushort WriteMultipleRegistersResponse_GetQuantity()
         {
-            byte[] row_data = GetValue(WriteMultipleRegistersResponse, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_LENGTH);
-            return Modbus.ToUInt16(row_data, 0);
+            byte[] raw_data = GetValue(WriteMultipleRegistersResponse, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_SHIFT, WRITEMULTIPLEREGISTERSRESPONSE_QUANTITY_LENGTH);
+            return Modbus.ToUInt16(raw_data, 0);
         }
 
         //Message creator
@@ -971,8 +969,8 @@ namespace calmeDor.Communication.Messages
         public ushort ReadWriteMultipleRegistersResponse_GetCount()
         {
             // The count byte is widened to ushort, so the result ranges from 0 to 255.
-            byte[] row_data = GetValue(ReadWriteMultipleRegistersResponse, READWRITEMULTIPLEREGISTERSRESPONSE_COUNT_SHIFT, READWRITEMULTIPLEREGISTERSRESPONSE_COUNT_LENGTH);
-            return row_data[0];
+            byte[] raw_data = GetValue(ReadWriteMultipleRegistersResponse, READWRITEMULTIPLEREGISTERSRESPONSE_COUNT_SHIFT, READWRITEMULTIPLEREGISTERSRESPONSE_COUNT_LENGTH);
+            return raw_data[0];
         }
         /**
          * @brief Gets Values field of the ReadWriteMultipleRegistersResponse message frame
@@ -981,14 +979,14 @@ namespace calmeDor.Communication.Messages
          */
         public ushort[] ReadWriteMultipleRegistersResponse_GetValues(int quantity)
         {
-            byte[] row_data = GetValuesArray(ReadWriteMultipleRegistersResponse, READWRITEMULTIPLEREGISTERSRESPONSE_VALUES_SHIFT);
+            byte[] raw_data = GetValuesArray(ReadWriteMultipleRegistersResponse, READWRITEMULTIPLEREGISTERSRESPONSE_VALUES_SHIFT);
 
             ushort[] response = new ushort[quantity];
             // quantity * 2 must not exceed the number of bytes after the count byte, or ToUInt16
             // throws.
             for (int i = 0; i < quantity * 2; i = i + 2)
             {
-                response[i / 2] = (Modbus.ToUInt16(row_data, i));
+                response[i / 2] = Modbus.ToUInt16(raw_data, i);
             }
 
             return response;

@@ -123,7 +123,6 @@ namespace calmeDor.Communication.Messages
         public Request(byte fc, UInt16 s, Byte[] v)
         {
             _transactionID=0;
-            _id = id;
             _function_code = fc;
             _starting_address =s;
             _bool_value=v;

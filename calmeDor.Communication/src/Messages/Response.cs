@@ -137,10 +137,7 @@ namespace calmeDor.Communication.Messages
         /// </summary>
         public byte[] buildMessageFrame()
         {
-            // Every case below either replaces this placeholder or throws, so it is never
-            // returned.
-            byte[] frame = new byte[1];
-            frame[0] = 0x01;
+            byte[] frame;
 
             MsgResponse mr = new MsgResponse();
 
@@ -242,9 +239,7 @@ namespace calmeDor.Communication.Messages
 
             byte[] frame = new byte[7];
 
-            byte[] temp16;
-
-            temp16 = Modbus.GetBytes(_transactionID);
+            byte[] temp16 = Modbus.GetBytes(_transactionID);
 
             byte[] temp1 = Modbus.GetBytes(_length);
             byte[] temp2 = Modbus.GetBytes(_protocol);
