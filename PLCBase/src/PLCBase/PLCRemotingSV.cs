@@ -53,9 +53,9 @@ namespace PLCBase
 			TcpChannel tcp_channel = new TcpChannel(prop, null, null);
             ChannelServices.RegisterChannel(tcp_channel, false);
 
-			Type u = Type.GetType("PLCRemoting");
+			Type service_type = Type.GetType("PLCRemoting");
 			
-			RemotingConfiguration.RegisterWellKnownServiceType(u, "PLCMemoryRemoting", WellKnownObjectMode.SingleCall);
+			RemotingConfiguration.RegisterWellKnownServiceType(service_type, "PLCMemoryRemoting", WellKnownObjectMode.SingleCall);
 		}
 
 		public void registerInstance(IPLCRunner plc)

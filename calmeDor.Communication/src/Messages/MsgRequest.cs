@@ -409,16 +409,16 @@ namespace calmeDor.Communication.Messages
         public void WriteMultipleRegistersRequest_SetValues(ushort[] values)
         {
             byte[] byteValues;
-            List<byte> hexBytes = new List<byte>();
+            List<byte> bytes = new List<byte>();
             for (int i = 0; i < values.Length; i++)
             {
                 // Each register becomes two bytes, high byte first, in array order, so
                 // register k occupies offsets 13+2k and 14+2k.
                 byteValues = Modbus.GetBytes(values[i]);
-                hexBytes.AddRange(byteValues);
+                bytes.AddRange(byteValues);
             }
 
-            SetValuesArray(ref WriteMultipleRegistersRequest, hexBytes.ToArray(), WRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
+            SetValuesArray(ref WriteMultipleRegistersRequest, bytes.ToArray(), WRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
         }
 
         public ushort[] WriteMultipleRegistersRequest_GetValues(int quantity)
@@ -523,16 +523,16 @@ namespace calmeDor.Communication.Messages
         public void ReadWriteMultipleRegistersRequest_SetValues(ushort[] values)
         {
             byte[] byteValues;
-            List<byte> hexBytes = new List<byte>();
+            List<byte> bytes = new List<byte>();
             for (int i = 0; i < values.Length; i++)
             {
                 byteValues = Modbus.GetBytes(values[i]);
-                hexBytes.AddRange(byteValues);
+                bytes.AddRange(byteValues);
             }
 
             // The values start at offset 17, after the read address, read quantity, write address,
             // write quantity and count.
-            SetValuesArray(ref ReadWriteMultipleRegistersRequest, hexBytes.ToArray(), READWRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
+            SetValuesArray(ref ReadWriteMultipleRegistersRequest, bytes.ToArray(), READWRITEMULTIPLEREGISTERSREQUEST_VALUE_SHIFT);
         }
 
         public ushort[] ReadWriteMultipleRegistersRequest_GetValues(int quantity)
