@@ -22,7 +22,7 @@ public class ModbusTests : IClassFixture<ExampleProgram>
 
     // Writes hr[0] over Modbus, waits for scans, and reads back hr[1], which the logic (the
     // example's, or the test control program's) sets to twice hr[0].
-    public static void AssertServesLogic(SlaveProcess program, ushort value)
+    private static void AssertServesLogic(SlaveProcess program, ushort value)
     {
         using (TcpClient client = program.Connect())
         {
