@@ -25,7 +25,6 @@ namespace calmeDor.Communication
         public bool[] SocketError;
         List<byte[]>[] SenderQueue;
         List<byte[]>[] ReceiverQueue;
-        bool[] bReceiverQueueLocked;
         UInt16 TransactionID;
 
         //number of connections and ports
@@ -150,7 +149,6 @@ namespace calmeDor.Communication
             bool bLengthFound;
             int headerLen;
             int i = (int)data;
-            bReceiverQueueLocked[i] = false;
             while (true)
             {
                 headerLen = nLengthShift + 2;
@@ -199,8 +197,6 @@ namespace calmeDor.Communication
                 {
                     localBuf = new byte[bytesTotal];
                     Array.Copy(buf, localBuf, bytesTotal);
-                    while (bReceiverQueueLocked[i] == true)
-                        Thread.Sleep(100);
                     lock (ReceiverQueue[i])
                         ReceiverQueue[i].Add(localBuf);
                     Log(MESSAGE_RECEIVED, i, localBuf);
@@ -229,7 +225,6 @@ namespace calmeDor.Communication
         {
             lock (ReceiverQueue[nInd])
             {
-                bReceiverQueueLocked[nInd] = true;
                 List<byte[]> localReceiverQueue = ReceiverQueue[nInd];
                 if (localReceiverQueue.Count > 0)
                 {
@@ -238,13 +233,10 @@ namespace calmeDor.Communication
                         buffer = new byte[localReceiverQueue[0].Length];
                         localReceiverQueue[0].CopyTo(buffer, 0);
                         ReceiverQueue[nInd].RemoveAt(0);
-                        bReceiverQueueLocked[nInd] = false;
                         return true;
                     }
-                    bReceiverQueueLocked[nInd] = false;
                     return false;
                 }
-                bReceiverQueueLocked[nInd] = false;
                 return false;
             }
         }
@@ -282,7 +274,6 @@ namespace calmeDor.Communication
             nActiveConnections = nConnections;
             SenderQueue = new List<byte[]>[nActiveConnections];
             ReceiverQueue = new List<byte[]>[nActiveConnections];
-            bReceiverQueueLocked = new bool[nActiveConnections];
             nConnectionPort = new int[nActiveConnections];
             oConnectionAddress = new IPAddress[nActiveConnections];
             SenderThreads = new Thread[nActiveConnections];
